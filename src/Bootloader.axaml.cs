@@ -892,7 +892,7 @@ namespace ConfiguratorPG411
                 if (cBoxPorts.SelectedItem == null)
                 {
                     await MessageBoxManager
-                    .GetMessageBoxStandard("", "Выберите порт", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                    .GetMessageBoxStandard("", "Выберите порт", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                     .ShowWindowDialogAsync(this);
                     return;
                 }
@@ -914,7 +914,7 @@ namespace ConfiguratorPG411
                 catch (Exception ex)
                 {
                     await MessageBoxManager
-                    .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                    .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                     .ShowWindowDialogAsync(this);
                     return;
                 }
@@ -966,7 +966,7 @@ namespace ConfiguratorPG411
             else
             {
                 await MessageBoxManager
-                .GetMessageBoxStandard("Внимание", "Путь к прошивке изменился продолжить запись не получится", ButtonEnum.Ok, Icon.Warning, WindowStartupLocation.CenterOwner)
+                .GetMessageBoxStandard("Внимание", "Путь к прошивке изменился продолжить запись не получится", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterOwner)
                 .ShowWindowDialogAsync(this);
                 SwitchMode(1);
             }
@@ -1024,14 +1024,14 @@ namespace ConfiguratorPG411
             if (Device.port.Port == null)
             {
                 await MessageBoxManager
-                .GetMessageBoxStandard("", "Порт закрыт", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                .GetMessageBoxStandard("", "Порт закрыт", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                 .ShowWindowDialogAsync(this);
                 return;
             }
             if (Device.port.Port.IsOpen == false)
             {
                 await MessageBoxManager
-                .GetMessageBoxStandard("", "Порт закрыт", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                .GetMessageBoxStandard("", "Порт закрыт", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                 .ShowWindowDialogAsync(this);
                 return;
             }
@@ -1050,7 +1050,7 @@ namespace ConfiguratorPG411
                 if (tBoxAddress.Text == "")
                 {
                     await MessageBoxManager
-                    .GetMessageBoxStandard("", "Введите адрес устройства", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                    .GetMessageBoxStandard("", "Введите адрес устройства", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                     .ShowWindowDialogAsync(this);
                     timerCheckComPort.Start();
                     return;
@@ -1077,7 +1077,7 @@ namespace ConfiguratorPG411
             catch (Exception ex)
             {
                 await MessageBoxManager
-                    .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                    .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                     .ShowWindowDialogAsync(this);
                 timerCheckComPort.Start();
                 return;
@@ -1186,7 +1186,7 @@ namespace ConfiguratorPG411
             catch (Exception ex)
             {
                 await MessageBoxManager
-                .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                 .ShowWindowDialogAsync(this);
                 SwitchMode(1);
                 Result_Out(Device.OperationResult.Fail);

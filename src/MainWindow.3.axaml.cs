@@ -67,7 +67,7 @@ namespace ConfiguratorPG411
                                 // sensors are exempt.
                                 if (((rwTo * 0.25) > concKorrect || (rwTo * 0.75) < concKorrect) && pg.formula != "O2")
                                 {
-                                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Концентрация газа при корректировке не подходит, введите другую!", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Концентрация газа при корректировке не подходит, введите другую!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                                     ret = false;
                                     return;
                                 }
@@ -108,7 +108,7 @@ namespace ConfiguratorPG411
                                 if (!pg.Service())
                                 {
                                     Dispatcher.UIThread.Invoke(async () => {
-                                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось войти в сервисный режим", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось войти в сервисный режим", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                                     });
                                     ret = false;
                                 }
@@ -129,7 +129,7 @@ namespace ConfiguratorPG411
                                                     pg.period_archive = Convert.ToUInt16(PeriodTxt.Text);
                                                     if (!pg.WritePeriodArchive())
                                                     {
-                                                        await Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать периодичность записи в архив" + "\n" + Modbus.message, ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                        await Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать периодичность записи в архив" + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         ret = false;
                                                         // Returning here skips ExitService, so the device
                                                         // may stay in service mode after this failure.
@@ -146,7 +146,7 @@ namespace ConfiguratorPG411
                                                     pg.day_pover = Convert.ToUInt16(DayCalibTxt.Text);
                                                     if (!pg.WriteDayPover())
                                                     {
-                                                        Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать количество дней до корректировки." + "\n" + Modbus.message, ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                        Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать количество дней до корректировки." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         ret = false;
                                                         return;
                                                     }
@@ -158,22 +158,22 @@ namespace ConfiguratorPG411
                                                     {
                                                         if (pg.Autocaliz_On())
                                                         {
-                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Успех", "Параметры записаны успешно!", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Успех", "Параметры записаны успешно!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         }
                                                         else
                                                         {
-                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось включить автокорректировку." + "\n" + Modbus.message, ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось включить автокорректировку." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         }
                                                     }
                                                     else
                                                     {
                                                         if (pg.AutoCaliz_Off())
                                                         {
-                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("", "Параметры записаны успешно!", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("", "Параметры записаны успешно!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         }
                                                         else
                                                         {
-                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выключить автокорректировку." + "\n" + Modbus.message, ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выключить автокорректировку." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         }
                                                     }
                                                     // Cleared after either outcome; a failed
@@ -183,12 +183,12 @@ namespace ConfiguratorPG411
                                                 }
                                                 else
                                                 {
-                                                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Успех", "Параметры записаны успешно!", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Успех", "Параметры записаны успешно!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                 }
                                             }
                                             else
                                             {
-                                                Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать параметры." + "\n" + Modbus.message, ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать параметры." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                             }
                                             Thread.Sleep(sleep);
                                             pg.ExitService();
@@ -201,22 +201,22 @@ namespace ConfiguratorPG411
                             }
                             else
                             {
-                                Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Порог 3 должен быть больше порога 2", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Порог 3 должен быть больше порога 2", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                             }
                         }
                         else
                         {
-                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Порог 2 должен быть больше порога 1", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                            Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Порог 2 должен быть больше порога 1", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                         }
                     }
                     else
                     {
-                        Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Мертвая зона должна быть не больше порога", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                        Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Мертвая зона должна быть не больше порога", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                     }
                 }
                 else
                 {
-                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Заполните все поля параметров прибора", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Заполните все поля параметров прибора", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                     ret = false;
                 }
             });
@@ -232,7 +232,7 @@ namespace ConfiguratorPG411
                 // least sleep counts; changing the delay changes this limit too.
                 if (Math.Abs((pg.acp[0] - pg.acp[2])) >= sleep)
                 {
-                    if (await MessageBoxManager.GetMessageBoxStandard("Внимание", "Разница в АЦП более 200\nУбедитесь, что не подаете газ\nВыполнить корректировку?", ButtonEnum.YesNo, Icon.Setting, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this) == ButtonResult.No)
+                    if (await MessageBoxManager.GetMessageBoxStandard("Внимание", "Разница в АЦП более 200\nУбедитесь, что не подаете газ\nВыполнить корректировку?", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this) == ButtonResult.No)
                     {
                         action = "ReadAll";
                         return;
@@ -244,7 +244,7 @@ namespace ConfiguratorPG411
 
                 if (!pg.Service())
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось войти в сервисный режим", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось войти в сервисный режим", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                 }
                 else
                 {
@@ -253,7 +253,7 @@ namespace ConfiguratorPG411
                     // with it.
                     if (!pg.WriteCalib("0", settings.service))
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выполнить корректировку\n" + pg.calibError, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выполнить корректировку\n" + pg.calibError, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                     }
                     Thread.Sleep(sleep);
                     pg.ExitService();
@@ -294,7 +294,7 @@ namespace ConfiguratorPG411
                 }
                 else
                 {
-                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выключить звук", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось выключить звук", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                     return false;
                 }
             }
@@ -314,7 +314,7 @@ namespace ConfiguratorPG411
                 }
                 else
                 {
-                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось включить звук", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                    Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось включить звук", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                     return false;
                 }
             }

@@ -10,8 +10,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using ConfiguratorPG411.HW;
-using ConfiguratorPG411.Windows;
-using ConfiguratorPG411.Utils;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using System.Linq;
@@ -261,10 +259,10 @@ public partial class MainWindow : Window
                     case "SendCommand":
                         if (!demoMode)
                         {
-                            // sendCommand may itself set action to Disconnect after a failed
-                            // reflash. That value is kept so the failure leads to disconnection
-                            // instead of further polling.
-                            if (!(await sendCommand()))
+                            // ActionThread reads the command list, so it runs on the UI thread. It
+                            // may itself set action to Disconnect (IR port off); that value is kept
+                            // so the command leads to disconnection instead of further polling.
+                            if (!(await Dispatcher.UIThread.InvokeAsync(ActionThread)))
                             {
                                 Dispatcher.UIThread.Invoke(async () =>
                                 {
@@ -694,41 +692,6 @@ public partial class MainWindow : Window
             pg.ExitService();
         }
         readLabel.IsVisible = false;
-    }
-
-    /// <summary>
-    /// For the reflash commands the argument comes from the free-text box instead of the command
-    /// list. Only a failed "Перепрошивка" forces a disconnect and switches to the log tab.
-    /// </summary>
-    private async Task<bool> sendCommand()
-    {
-        var argument = cbCommand.SelectedItem.ToString();
-        if (argument == "Перепрошивка" || argument == "Перепрошивка 61850")
-        {
-            argument = cbArgument.Text;
-        }
-
-        if (pg.SendCommand(argument))
-        {
-            return true;
-        }
-        else
-        {
-            if (cbCommand.SelectedItem.ToString() == "Перепрошивка")
-            {
-                action = "Disconnect";
-                Dispatcher.UIThread.Invoke(async () =>
-                {
-                    await MessageBoxManager
-                        .GetMessageBoxStandard("Перепрошивка",
-                            "Не удалось перепрошить прибор. \nНапишите в службу заботы письмо, приложив лог.",
-                            ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, WindowStartupLocation.CenterOwner).ShowWindowDialogAsync(this);
-                });
-                TabText.SelectedIndex = 1;
-            }
-
-            return false;
-        }
     }
 
     /// <summary>

@@ -31,7 +31,6 @@ using Color = Avalonia.Media.Color;
 using Point = Avalonia.Point;
 using Application = Avalonia.Application;
 using System.Threading.Channels;
-using static ConfiguratorPG411.HW.CheckPG;
 
 namespace ConfiguratorPG411
 {
@@ -361,50 +360,6 @@ namespace ConfiguratorPG411
             }
         }
 
-        /// <summary>
-        /// Opens the selected port and keeps it open only if the device check passes. Default views
-        /// are filled on the first successful connect only; after that, reconnects go straight to
-        /// reading the configuration.
-        /// </summary>
-        private async Task Connection()
-        {
-            try
-            {
-                Modbus.sp.PortName = cbPorts.SelectedValue.ToString();
-                Modbus.sp.Open();
-                // The short read timeout is set after Open; it keeps each Modbus read brief when
-                // the device stays silent.
-                Modbus.sp.ReadTimeout = 50;
-                if (Check.checkPG())
-                {
-                    if (firstConnect)
-                    {
-                        SetDefaultConfiguration();
-                        SetDefaultDeviceInfo();
-                        firstConnect = !firstConnect;
-                    }
-                    action = "ReadConfiguration";
-                }
-                else
-                {
-                    Modbus.sp.Close();
-                    Msg.ConnectionError(this);
-                }
-            }
-            catch
-            {
-                // An exception while the port is still open closes it and reports the error. A
-                // failure before the port opened, such as no port being selected, is passed over
-                // without any message.
-                if (Modbus.sp.IsOpen)
-                {
-                    Modbus.sp.Close();
-                    Msg.ConnectionError(this);
-
-                }
-            }
-
-        }
         private void checkUpdateBtn_Click(object? sender, RoutedEventArgs e)
         {
             checkUpdate();
@@ -414,7 +369,7 @@ namespace ConfiguratorPG411
         {
             var res =await HW.Update.CheckUpdate(versionProgramm, this, true);
             if (!string.IsNullOrEmpty(res))
-                await MessageBoxManager.GetMessageBoxStandard("", "У вас установлена самая последняя версия", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("", "У вас установлена самая последняя версия", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
 
         }
 
@@ -475,7 +430,7 @@ namespace ConfiguratorPG411
 
         private void ConnectBtn_Click(object? sender, RoutedEventArgs e)
         {
-            Task.Run(Connection);
+            Task.Run(ConnectPort);
         }
 
         private void OpenConfigBtn_Click(object? sender, RoutedEventArgs e)
@@ -544,7 +499,7 @@ namespace ConfiguratorPG411
                 }
                 catch (Exception ex)
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Возникла ошибка при импорте конфигурации", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Возникла ошибка при импорте конфигурации", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                 }
             }
             else
@@ -569,37 +524,8 @@ namespace ConfiguratorPG411
 
         private void NullCalibBtn_Click(object? sender, RoutedEventArgs? e)
         {
-            NullCalib();
+            ClearCalib();
         }
-        private async Task NullCalib()
-        {
-            // For units other than volume percent with molar mass 448, zero calibration asks for
-            // confirmation first and shows the temperature, molar mass and unit. Any other case
-            // starts it straight away.
-            if (pg.ed_izm != "%об.д.")
-            {
-                if (pg.molar == 448)
-                {
-                    int answer = await Msg.NullValueCalibWaring(this, pg.temperature.ToString(), pg.molar.ToString(), pg.ed_izm!);
-                    if (answer == 1)
-                    {
-                        action = "Null";
-                    }
-                    else
-                    {
-                        ShowTempMessage("Калибровка нуля отменена");
-                        return;
-                    }
-                }
-                else
-                {
-                    action = "Null";
-                }
-            }
-            else
-                action = "Null";
-        }
-
         private void MuteBtn_Click(object? sender, RoutedEventArgs e)
         {
             // mutePath.Tag tells which state the alarm sound is in, and the status text shows

@@ -14,6 +14,7 @@ using Avalonia.Platform;
 using LiveChartsCore.Measure;
 using LiveChartsCore.SkiaSharpView.Avalonia;
 using System;
+using ConfiguratorPG411.Controls;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ConfiguratorPG411

@@ -16,7 +16,6 @@ using Path = System.IO.Path;
 using File = System.IO.File;
 using System.Collections.ObjectModel;
 using Avalonia.Media;
-using PG411;
 using System.Threading;
 
 public partial class MainWindow : Window

@@ -64,11 +64,7 @@ namespace ConfiguratorPG411
                 {
                     write[1] = false;
 
-                    // Only the non-isConc branch turns a dot into a comma; the isConc branch
-                    // leaves the text unchanged.
-                    if (pg.isConc)
-                        pg.conc_calib = tbConcCal.Text.Replace(".", ".");
-                    else pg.conc_calib = tbConcCal.Text.Replace(".", ",");
+                    pg.conc_calib = tbConcCal.Text.Replace(".", ",");
                     pg.formula = cbFormula.SelectedValue.ToString();
                     // Index 0, 1, 2 map to discretes 1, 10, 100. Any other index leaves the
                     // previous pg.discret in place.
@@ -180,7 +176,7 @@ namespace ConfiguratorPG411
                     "Внимание",
                     "Вы уверены, что хотите выполнить команду \"Новая батарейка\"?",
                     ButtonEnum.YesNo,
-                    Icon.Question,
+                    MsBox.Avalonia.Enums.Icon.Question,
                     WindowStartupLocation.CenterScreen)
                 .ShowWindowDialogAsync(this);
         }
@@ -220,7 +216,7 @@ namespace ConfiguratorPG411
                     "ошибка",
                     pg.message,
                     ButtonEnum.Ok,
-                    Icon.None,
+                    MsBox.Avalonia.Enums.Icon.None,
                     WindowStartupLocation.CenterScreen)
                 .ShowWindowDialogAsync(this);
         }

@@ -343,12 +343,12 @@ namespace ConfiguratorPG411
                 }
                 else
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("", "Не удалось считать доп настройки", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("", "Не удалось считать доп настройки", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                 }
             }
             else
             {
-                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
             }
         }
 
@@ -382,31 +382,31 @@ namespace ConfiguratorPG411
                             // otherwise only calibration and averaging are sent.
                             if (HW.Modbus.SendFc16(255, 103, main.pg.newSoft >= 5 ? (byte)4 : (byte)2, data))
                             {
-                                await MessageBoxManager.GetMessageBoxStandard("", "Записано успешно", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                                await MessageBoxManager.GetMessageBoxStandard("", "Записано успешно", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                             }
                             else
                             {
-                                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось запистаь", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось запистаь", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                             }
                         }
                         else
                         {
-                            await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                            await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                         }
                     }
                     else
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("", "Коэффициент фильтрации должен быть от 0 до 1000", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                        await MessageBoxManager.GetMessageBoxStandard("", "Коэффициент фильтрации должен быть от 0 до 1000", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                     }
                 }
                 else
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("", "Коэффициент усреднения должен быть 0(выкл) или от 7 до 80", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("", "Коэффициент усреднения должен быть 0(выкл) или от 7 до 80", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                 }
             }
             catch
             {
-                await MessageBoxManager.GetMessageBoxStandard("", "Вы ввели не число", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("", "Вы ввели не число", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
             }
         }
 
@@ -428,7 +428,7 @@ namespace ConfiguratorPG411
             }
             else
             {
-                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось считать", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("", "Не удалось считать", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
             }
         }
 
@@ -453,12 +453,12 @@ namespace ConfiguratorPG411
                     data[3] = short.Parse(twaTxt.Text);
                     if (HW.Modbus.SendFc16(255, 32, 4, data))
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("", "Записано успешно", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                        await MessageBoxManager.GetMessageBoxStandard("", "Записано успешно", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
 
                     }
                     else
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("", "Не удалось записать", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                        await MessageBoxManager.GetMessageBoxStandard("", "Не удалось записать", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                     }
                     // Service mode is left whether or not the write succeeded.
                     Thread.Sleep(MainWindow.sleep);
@@ -466,12 +466,12 @@ namespace ConfiguratorPG411
                 }
                 else
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("", "Не удалось войти в сервисный режим", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                 }
             }
             catch
             {
-                await MessageBoxManager.GetMessageBoxStandard("", "Вы ввели не число", ButtonEnum.Ok, Icon.None).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("", "Вы ввели не число", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
             }
         }
 

@@ -52,7 +52,7 @@ namespace ConfiguratorPG411
             }
             else
             {
-                var msg = MessageBoxManager.GetMessageBoxStandard("Ошибка", "Неверный пароль", ButtonEnum.Ok, Icon.Error, WindowStartupLocation.CenterScreen);
+                var msg = MessageBoxManager.GetMessageBoxStandard("Ошибка", "Неверный пароль", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen);
                 await msg.ShowWindowDialogAsync(this);
             }
         }

@@ -1,4 +1,3 @@
-using ConfiguratorPG411.Service;
 using System;
 using System.Collections;
 using System.Collections.Generic;
