@@ -172,6 +172,7 @@ namespace ConfiguratorPG411
             {
                 Dispatcher.UIThread.Invoke(() =>
                 {
+                    new StatusTable { window = this, statusList = statusList, errorList = errorList }.SetTblText();
                 });
 
                 return true;
@@ -355,7 +356,7 @@ namespace ConfiguratorPG411
 
             void act()
             {
-                
+                dm();
             }
 
             Dispatcher.UIThread.Invoke(act);

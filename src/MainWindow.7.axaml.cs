@@ -160,7 +160,7 @@ namespace ConfiguratorPG411
                 EventHandler<TextInputEventArgs> textInput, EventHandler<TextChangedEventArgs> textChanged)
             {
                 box.AddHandler(InputElement.KeyDownEvent, TextBox_KeyDown);
-                box.AddHandler(InputElement.TextInputEvent, textInput);
+                box.AddHandler(InputElement.TextInputEvent, textInput, RoutingStrategies.Tunnel);
                 box.AddHandler(textChangedEvent, textChanged);
             }
 

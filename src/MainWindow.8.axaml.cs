@@ -38,9 +38,8 @@ public partial class MainWindow : Window
         // Dispatcher.UIThread.Invoke.
         if (Dispatcher.UIThread.Invoke(() => (String)connectPath.Tag == "con"))
         {
-            // SelectedValue is dereferenced before the emptiness check, so having no selected port
-            // throws here instead of reaching the "Выберите порт" message.
-            if (Dispatcher.UIThread.Invoke(() => !String.IsNullOrEmpty((cbPort.SelectedValue).ToString())))
+            // With no port selected SelectedValue is null, which leads to the "Выберите порт" message.
+            if (Dispatcher.UIThread.Invoke(() => !String.IsNullOrEmpty((cbPort.SelectedValue)?.ToString())))
             {
                 Dispatcher.UIThread.Invoke(() => pg.portName = (cbPort.SelectedValue).ToString());
                 if (pg.OpenPort())
@@ -102,29 +101,19 @@ public partial class MainWindow : Window
 
                         // && binds tighter than ||, so the second operand holds on its own
                         // whenever service mode is off and there are exactly three commands.
-                        if ((pg.newSoft >= 5 && settings.service) && cbCommand.Items.Count() == 6 || (!settings.service && cbCommand.Items.Count() == 3))
-                        {
-                            if (pg.newSoft >= 5)
-                            {
-                                cbCommand.Items.Add("Долгосрочное хранение");
-                            }
-                        }
                         Dispatcher.UIThread.Invoke(() =>
                         {
-                            // Old chart points are cleared so a new session does not continue the
-                            // previous curve.
-                            var values = lineSeries.Values as ObservableCollection<double>;
-                            if (values != null)
+                            if ((pg.newSoft >= 5 && settings.service) && cbCommand.Items.Count() == 6 || (!settings.service && cbCommand.Items.Count() == 3))
                             {
-                                values.Clear();
+                                if (pg.newSoft >= 5)
+                                {
+                                    cbCommand.Items.Add("Долгосрочное хранение");
+                                }
                             }
-                            Thread.Sleep(sleep);
-                            connectPath.Data = StreamGeometry.Parse("F1 M831.08-43.39 50.62-823.85l42.77-42.76L873.85-86.15l-42.77 42.76ZM440-210q-62.15 0-106.08-43.92Q290-297.85 290-360t43.92-106.08Q377.85-510 440-510h10l60 60h-70q-37.23 0-63.62 26.38Q350-397.23 350-360t26.38 63.62Q402.77-270 440-270h250l124.69 124.69q-12.460 6.85-26.04 11.08Q775.08-130 760-130q-37.46 0-66.73-22.5Q664-175 654.69-210H440Zm424.92 1.69L728.31-344.92q7.46-2.23 15.23-3.66Q751.31-350 760-350q45.77 0 77.88 32.12Q870-285.77 870-240q0 8.69-1.42 16.46-1.43 7.77-3.66 15.23ZM600.31-472.92l-44.39-44.39q24.16-10.54 39.12-32.65Q610-572.08 610-600q0-37.23-26.38-63.62Q557.23-690 520-690H383.23l-60-60H520q62.15 0 106.08 43.92Q670-662.15 670-600q0 40.08-19.23 73.54-19.23 33.46-50.46 53.54ZM200-610q-45.77 0-77.88-32.12Q90-674.23 90-720q0-30.080 15.23-55.15 15.23-25.08 40.08-39.54l149.77 149.77q-14.47 24.84-39.93 39.88Q229.69-610 200-610Z".Replace("12.460", "12.46").Replace("30.080", "30.08")); 
-                            // Flipping the tag to "noCon" makes the next button press take the
-                            // disconnect branch.
-                            connectPath.Tag = "noCon";
-                            ToolTip.SetTip(ConnectBtn, "Отключиться");
                         });
+                        // Old chart points are cleared so a new session does not continue the
+                        // previous curve; the icon and tooltip switch to "Отключиться".
+                        Dispatcher.UIThread.Invoke(fw);
 
                         // Reading is handed to the background worker, which dispatches on the
                         // action string.
@@ -144,12 +133,12 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось открыть порт").ShowWindowDialogAsync(this);
+                    await Dispatcher.UIThread.Invoke(() => MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось открыть порт").ShowWindowDialogAsync(this));
                 }
             }
             else
             {
-                await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Выберите порт").ShowWindowDialogAsync(this);
+                await Dispatcher.UIThread.Invoke(() => MessageBoxManager.GetMessageBoxStandard("Ошибка", "Выберите порт").ShowWindowDialogAsync(this));
             }
         }
         else

@@ -1012,14 +1012,13 @@ namespace ConfiguratorPG411.HW
         {
             // The 13 registers from 0x0B are, in order: calibration concentration, three formula
             // registers, the configuration word, molar mass, range, dead zone, three thresholds,
-            // ADC zero and ADC span. WriteConfiguration writes the same order. The calibration
-            // concentration here is scaled with the discreteness from before this read, because
-            // the configuration word is only decoded at index 4.
+            // ADC zero and ADC span. WriteConfiguration writes the same order. The configuration
+            // word at index 4 is decoded first, so the scaled values use this discreteness.
             if (Modbus.SendFc3(modbus_address, 0x03, RegAddr_Conc_Calib, 0x000D, ref response))
             {
+                ConvertReadEdIzmAndDiscret((ushort)response[4], ref discret, ref unit);
                 conc_calib = ConvertReadWithDiscret(response[0], discret);
                 ConvertReadFormula((ushort)response[1], (ushort)response[2], (ushort)response[3], ref formula);
-                ConvertReadEdIzmAndDiscret((ushort)response[4], ref discret, ref unit);
                 molar = ConvertReadWithDiscret(response[5], 100);
                 diap_izm = ConvertReadWithDiscret(response[6], discret);
                 dead_zone = ConvertReadWithDiscret(response[7], discret);
@@ -1054,10 +1053,10 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool ReadAll(ref string[] statusList, ref string[] errorList)
         {
-            //Массив ответа формируем на 48 регистров
+            //Массив ответа формируем на 49 регистров
             response = new short[50];
             //Если пришел положительный ответ
-            if (Modbus.SendFc3(modbus_address, 0x03, RegAddr_SN_HI, 0x0030, ref response))
+            if (Modbus.SendFc3(modbus_address, 0x03, RegAddr_SN_HI, 0x0031, ref response))
             {
                 //Парсим данные в нужные форматы и записываем в поля структуры
                 device_number = ConvertUINT32(response[0], response[1]);
