@@ -1,0 +1,100 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ConfiguratorPG411;
+using ConfiguratorPG411.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ConfiguratorPG411.Tests;
+
+public static class TestApp
+{
+    /// <summary>
+    /// The program's settings file and temporary files go to a folder of the test run, not to the
+    /// user's own configuration.
+    /// </summary>
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "pg411-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseSkia()
+        .WithInterFont()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>
+/// Drives windows on the headless UI thread while the program's workers run in real time.
+/// </summary>
+public static class Ui
+{
+    public static void Pump(int ms)
+    {
+        var watch = Stopwatch.StartNew();
+        do
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        while (watch.ElapsedMilliseconds < ms);
+    }
+
+    public static void WaitFor(Func<bool> condition, string what, int timeoutMs = 15000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+                throw new TimeoutException("Timed out waiting for " + what);
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+    }
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static IEnumerable<string> Texts(Window window) =>
+        window.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
+
+    /// <summary>
+    /// Waits for a message box owned by owner whose text contains the given words.
+    /// </summary>
+    public static Window Box(Window owner, string text, int timeoutMs = 15000)
+    {
+        Window? box = null;
+        WaitFor(() => (box = owner.OwnedWindows.FirstOrDefault(w => Texts(w).Any(t => t.Contains(text)))) != null,
+            "a message box with \"" + text + "\"", timeoutMs);
+        return box!;
+    }
+
+    /// <summary>
+    /// Presses the button with this caption in a message box and lets the box close.
+    /// </summary>
+    public static void Press(Window box, string caption)
+    {
+        Click(box.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == caption));
+        Pump(50);
+    }
+
+    /// <summary>
+    /// Closes every message box the window still owns (e.g. the update check's at start).
+    /// </summary>
+    public static void CloseBoxes(Window owner)
+    {
+        foreach (var w in owner.OwnedWindows.ToList())
+            w.Close();
+        Pump(20);
+    }
+}
