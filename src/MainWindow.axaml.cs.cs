@@ -137,18 +137,15 @@ namespace ConfiguratorPG411
                 if (write[6])
                 {
                     write[6] = false;
-                    // The messages in the two branches are swapped relative to the call made: a
-                    // failed Autocaliz_On reports switching off, and a failed AutoCaliz_Off
-                    // reports switching on.
                     if ((bool)AutoCalibCheck.IsChecked)
                     {
                         if (!pg.Autocaliz_On())
-                            message += "\nвыключение автокорректировки нуля";
+                            message += "\nвключение автокорректировки нуля";
                     }
                     else
                     {
                         if (!pg.AutoCaliz_Off())
-                            message += "\nвключение автокорректировки нуля";
+                            message += "\nвыключение автокорректировки нуля";
                     }
                     Thread.Sleep(sleep);
                 }

@@ -1233,9 +1233,10 @@ namespace ConfiguratorPG411.HW
         private short ConvertWriteWithDiscret(string data, byte disc)
         {
             // Scales by the field discret; the disc parameter is not used here. A comma is
-            // accepted as the decimal separator. The cast to short wraps a product outside
-            // -32768..32767 and cuts off the fraction. Example: "12,3" with discret 10 gives 123.
-            return (short)(Convert.ToDouble(data.Replace(',', '.'), CultureInfo.InvariantCulture) * discret);
+            // accepted as the decimal separator. The product is rounded, as in WriteMolar, and the
+            // cast to short wraps a value above 32767 into the register's 16 bits. Example: "2,30"
+            // with discret 100 gives 230.
+            return (short)Convert.ToInt32(Convert.ToDouble(data.Replace(',', '.'), CultureInfo.InvariantCulture) * discret);
         }
 
         /// <summary>

@@ -26,6 +26,7 @@ namespace ConfiguratorPG411.UI.Windows
         public CalibDiap(MainWindow mainWindow)
         {
             InitializeComponent();
+            calibTxt.AddHandler(TextInputEvent, TextBox_TextInput, RoutingStrategies.Tunnel);
 
             main = mainWindow;
             if (main.pg.formula == "O2")
