@@ -472,10 +472,13 @@ namespace ConfiguratorPG411
                 try
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(HW.PG_411));
+                    PG_411 device = pg;
                     using (FileStream fs = File.OpenRead(files[0].Path.LocalPath))
                     {
                         pg = (PG_411)xmlSerializer.Deserialize(fs);
                     }
+                    if (mainThread.IsBusy || Modbus.sp.IsOpen)
+                        pg.KeepIdentity(device);
 
                     // With the device connected, the loaded file goes to the import dialog and is
                     // not applied directly; offline it is shown with ReadAll(true).
@@ -500,10 +503,11 @@ namespace ConfiguratorPG411
                 catch (Exception ex)
                 {
                     await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Возникла ошибка при импорте конфигурации", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                    action = demoMode ? "ReadDemo" : "ReadInput";
                 }
             }
             else
-                action = "ReadInput";
+                action = demoMode ? "ReadDemo" : "ReadInput";
         }
 
         private void SaveConfigBtn_Click(object? sender, RoutedEventArgs e)

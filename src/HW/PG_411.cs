@@ -274,6 +274,21 @@ namespace ConfiguratorPG411.HW
         }
 
         /// <summary>
+        /// Takes over the connected device's identity from the instance this one replaces: the
+        /// register map Identification chose for its firmware, the tier, the port and the Modbus
+        /// address, which a configuration file must not change.
+        /// </summary>
+        public void KeepIdentity(PG_411 device)
+        {
+            RegAddr_Period_Archive = device.RegAddr_Period_Archive;
+            RegAddr_Resource_ACP = device.RegAddr_Resource_ACP;
+            RegAddr_Resource_Time = device.RegAddr_Resource_Time;
+            newSoft = device.newSoft;
+            portName = device.portName;
+            modbus_address = device.modbus_address;
+        }
+
+        /// <summary>
         /// Закрыть порт
         /// </summary>
         public void ClosePort()

@@ -1,10 +1,13 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ConfiguratorPG411;
 using ConfiguratorPG411.Tests;
@@ -32,7 +35,47 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia()
         .WithInterFont()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .With<IStorageProviderFactory>(Dialogs.Instance);
+}
+
+/// <summary>
+/// The file dialogs of the headless windows: each open or save dialog takes the next path a test
+/// queued (null stands for a cancelled dialog). Avalonia's storage interfaces are implemented at
+/// run time, as its reference assemblies keep user code from implementing them.
+/// </summary>
+public class Dialogs : DispatchProxy, IStorageProviderFactory
+{
+    public static readonly Dialogs Instance = new();
+    public static readonly Queue<string?> Answers = new();
+    string? path;
+
+    public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider, Dialogs>();
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        switch (method!.Name)
+        {
+            case "OpenFilePickerAsync":
+                return Task.FromResult<IReadOnlyList<IStorageFile>>(Answers.Dequeue() is { } open ? [File(open)] : []);
+            case "SaveFilePickerAsync":
+                return Task.FromResult(Answers.Dequeue() is { } save ? File(save) : null);
+            case "get_Path": return new Uri(path!);
+            case "get_Name": return Path.GetFileName(path);
+            case "OpenReadAsync": return Task.FromResult<Stream>(System.IO.File.OpenRead(path!));
+            case "OpenWriteAsync": return Task.FromResult<Stream>(System.IO.File.Create(path!));
+            case "Dispose": return null;
+            case var name when name.StartsWith("get_Can"): return true;
+            default: throw new NotSupportedException(method.Name);
+        }
+    }
+
+    static IStorageFile File(string path)
+    {
+        var file = Create<IStorageFile, Dialogs>();
+        ((Dialogs)(object)file).path = path;
+        return file;
+    }
 }
 
 /// <summary>

@@ -18,6 +18,7 @@ public sealed class Session : IDisposable
 
     public Session(DeviceOptions? options = null, bool connect = true)
     {
+        Dialogs.Answers.Clear();
         Device = Device.Start(Link, options);
         Window = new MainWindow();
         Window.Show();
@@ -37,11 +38,13 @@ public sealed class Session : IDisposable
 
     public void Dispose()
     {
-        if ((string)Window.connectPath.Tag != "con")
+        // A step still running may set its follow-up action after ours, so it is asked again.
+        Ui.WaitFor(() =>
         {
-            Window.action = "Disconnect";
-            Ui.WaitFor(() => (string)Window.connectPath.Tag == "con", "the disconnection");
-        }
+            if ((string)Window.connectPath.Tag != "con" && Window.action != "Disconnect")
+                Window.action = "Disconnect";
+            return (string)Window.connectPath.Tag == "con";
+        }, "the disconnection");
         Ui.Pump(300);
         Modbus.Close();
         Window.Close();
