@@ -147,7 +147,9 @@ namespace ConfiguratorPG411
 
             cBoxPorts.Items.Clear();
 
-            foreach (string s in SerialPort.GetPortNames())
+            // The main window's own list is copied, so that its selected index names the same port
+            // here even when the ports have changed since that list was filled.
+            foreach (object s in main.cbPort.Items)
             {
                 cBoxPorts.Items.Add(s);
             }
@@ -693,7 +695,7 @@ namespace ConfiguratorPG411
 
         /// <summary>
         /// Saves the current path so that Continue can tell whether the firmware file changed
-        /// before resuming.
+        /// before resuming. WriteFlash saves it too, when it reads the file.
         /// </summary>
         private void btnStop_Click(object sender, RoutedEventArgs e)
         {
@@ -739,7 +741,7 @@ namespace ConfiguratorPG411
                         {
                             errCount = 0;
                             // This counter is also the resume point. It is left unchanged on
-                            // failure and reset only after a successful run.
+                            // failure and reset when a new write starts.
                             PagesWrittenCounter++;
                         }
                         else if (str.Contains(response_failed))
@@ -822,6 +824,7 @@ namespace ConfiguratorPG411
         private void BgWorker_communication_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
             timerWritingFlash.Stop();
+            SwitchMode(1);
 
             switch (result)
             {
@@ -942,8 +945,8 @@ namespace ConfiguratorPG411
 
         /// <summary>
         /// Resuming reuses WriteData and PagesWrittenCounter from the previous run, so it is
-        /// allowed only when the file path still matches the one saved when Stop was pressed. No
-        /// erase or re-parse is done.
+        /// allowed only when the file path still matches the one saved when that run started or
+        /// Stop was pressed. No erase or re-parse is done.
         /// </summary>
         private async Task Continue()
         {
@@ -1182,6 +1185,14 @@ namespace ConfiguratorPG411
             try
             {
                 flash_data_str = File.ReadAllText(path);
+
+                // Text that is not Intel HEX makes the parse throw, and it is refused here with the
+                // message, as a file that cannot be read is.
+                if (CheckHexFile() != 0)
+                {
+                    SwitchMode(1);
+                    return;
+                }
             }
             catch (Exception ex)
             {
@@ -1193,11 +1204,8 @@ namespace ConfiguratorPG411
                 return;
             }
 
-            if (CheckHexFile() != 0)
-            {
-                SwitchMode(1);
-                return;
-            }
+            pathFirmware = path;
+            PagesWrittenCounter = 0;
 
             // A parse must have produced at least two slots before writing starts.
             if (WriteData.Length < 2)

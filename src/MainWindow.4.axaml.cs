@@ -279,6 +279,21 @@ public partial class MainWindow : Window
                         Dispatcher.UIThread.Invoke(() => readLabel.IsVisible = false);
                         break;
 
+                    case "UpdatePO":
+                        // The device is switched to its bootloader and the Modbus port is freed.
+                        // The window is created while action is still UpdatePO, so it connects to
+                        // the same port by itself. Polling then stays idle at Await.
+                        pg.Boot();
+                        pg.ClosePort();
+                        Dispatcher.UIThread.Invoke(() =>
+                        {
+                            readLabel.IsVisible = false;
+                            bootloader = new Bootloader(this);
+                            bootloader.ShowDialog(this);
+                        });
+                        action = "Await";
+                        break;
+
                     case "WriteDate":
                         if (!demoMode)
                         {

@@ -550,7 +550,9 @@ namespace ConfiguratorPG411
                 readLabel.Content = "Отправка команды...";
                 readLabel.IsVisible = true;
             }
-            action = "SendCommand";
+            // "Перепрошивка" is picked by its text: it opens the firmware-update window and does
+            // not go through ActionThread.
+            action = cbCommand.SelectedItem?.ToString() == "Перепрошивка" ? "UpdatePO" : "SendCommand";
         }
 
         private void writeDateBtn_Click(object? sender, RoutedEventArgs e)

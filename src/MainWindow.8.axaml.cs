@@ -110,6 +110,9 @@ public partial class MainWindow : Window
                                     cbCommand.Items.Add("Долгосрочное хранение");
                                 }
                             }
+                            // "Перепрошивка" goes after all of them, once, so that the commands
+                            // ActionThread picks by index keep their numbers.
+                            if (!cbCommand.Items.Contains("Перепрошивка")) cbCommand.Items.Add("Перепрошивка");
                         });
                         // Old chart points are cleared so a new session does not continue the
                         // previous curve; the icon and tooltip switch to "Отключиться".
