@@ -206,8 +206,10 @@ namespace ConfiguratorPG411
                             labelWait.IsVisible = true;
                             // Each record takes 16 bytes, so the progress maximum is the record
                             // count times 16, matching the byte offsets that SendCommandArchive
-                            // reports.
-                            progressRead.Maximum = (Convert.ToInt32(cntEnd.Text) - Convert.ToInt32(cntStart.Text)) * 16;
+                            // reports. A number that does not parse counts as 0 here; ReadOnNumber
+                            // then asks for the numbers.
+                            int.TryParse(cntStart.Text, out int start); int.TryParse(cntEnd.Text, out int end);
+                            progressRead.Maximum = (end - start) * 16;
                             progressRead.Value = 0;
                         });
                         ReadOnNumber(); archive = "";
@@ -255,7 +257,8 @@ namespace ConfiguratorPG411
             // thread.
             Dispatcher.UIThread.Invoke(() =>
             {
-                int errorCount = 0; printText("Чтение непрочитанных записей");
+                // As in ReadAll, -1 discounts the failed parse at the end of the buffer.
+                int errorCount = -1; printText("Чтение непрочитанных записей");
                 if (main.demoMode == false)
                 {
                     ReadArchiveUnread();
@@ -286,9 +289,9 @@ namespace ConfiguratorPG411
         }
         private void ReadOnNumber()
         {
-            if (Dispatcher.UIThread.Invoke(() => { return !string.IsNullOrEmpty(cntStart.Text) && !string.IsNullOrEmpty(cntEnd.Text); }))
+            if (Dispatcher.UIThread.Invoke(() => { return uint.TryParse(cntStart.Text, out uint start) && uint.TryParse(cntEnd.Text, out uint end) && start <= end; }))
             {
-                recordsList.Clear();
+                Dispatcher.UIThread.Invoke(() => { recordsList.Clear(); });
                 printText("Чтение по номеру");
 
                 uint[] numbers = new uint[2];
@@ -375,7 +378,9 @@ namespace ConfiguratorPG411
         }
         private void ReadOnDate()
         {
-            if (Dispatcher.UIThread.Invoke(() => { return !string.IsNullOrEmpty(dateStart.Text) & !string.IsNullOrEmpty(dateEnd.Text); }))
+            // A MaskedTextBox's Text is never empty (it holds the mask's prompt), so the dates
+            // must parse.
+            if (Dispatcher.UIThread.Invoke(() => { return DateTime.TryParse(dateStart.Text, out _) & DateTime.TryParse(dateEnd.Text, out _); }))
             {
                 DateTime dtStart = new DateTime(), dtEnd = new DateTime();
                 Dispatcher.UIThread.Invoke(() =>
@@ -430,7 +435,6 @@ namespace ConfiguratorPG411
             // The file picker needs the UI thread, so the import runs inside an async Invoke.
             Dispatcher.UIThread.Invoke(async () =>
             {
-                recordsList.Clear();
                 var topLevel = TopLevel.GetTopLevel(this);
                 var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
                 {
@@ -440,6 +444,7 @@ namespace ConfiguratorPG411
                 });
                 if (files.Any())
                 {
+                    recordsList.Clear();
                     string[] rows = System.IO.File.ReadAllLines(files[0].Path.LocalPath, Encoding.UTF8);
                     // Row 0 is the header written by SaveExcel and is skipped. The columns are
                     // semicolon-separated in SaveExcel's order.
@@ -491,9 +496,8 @@ namespace ConfiguratorPG411
                         headStr += ";" + recordsList[i].Conc.ToString();
                         saveExcel.Add(headStr);
                     }
-                    // Lines are appended, so choosing an existing file adds rows after its current
-                    // content.
-                    System.IO.File.AppendAllLines(file.Path.LocalPath, saveExcel, Encoding.UTF8);
+                    // An existing file is overwritten, so it keeps one header.
+                    System.IO.File.WriteAllLines(file.Path.LocalPath, saveExcel, Encoding.UTF8);
                 }
             });
         }
@@ -561,8 +565,10 @@ namespace ConfiguratorPG411
         private async Task Clieck()
         {
             // A by-number read is allowed only when the end number does not exceed the record
-            // count shown in the label.
-            if (Convert.ToUInt32(CountArchiveLabel.Content.ToString().Split(':')[1]) >= Convert.ToUInt32(cntEnd.Text))
+            // count shown in the label. An end that does not parse reads as 0, so ReadOnNumber
+            // reports it.
+            uint.TryParse(cntEnd.Text, out uint end);
+            if (Convert.ToUInt32(CountArchiveLabel.Content.ToString().Split(':')[1]) >= end)
             {
                 archive = "Number";
             }
@@ -750,8 +756,7 @@ namespace ConfiguratorPG411
             command.Add(0x23);
             command.Add(0x43);
             command.AddRange(BitConverter.GetBytes(number[0]));
-            // If the end number is less than the start number, this subtraction wraps around to a
-            // very large uint.
+            // ReadOnNumber passes only a start not above the end, so the count does not wrap.
             command.AddRange(BitConverter.GetBytes(number[1] - number[0]));
             SendCommandArchive(number[1] - number[0]);
         }
