@@ -316,7 +316,9 @@ public partial class MainWindow : Window
                         Dispatcher.UIThread.Invoke(() => service = new Service(this));
                         if (!demoMode)
                         {
-                            ReadLinear();
+                            // Firmware without linearisation (newSoft 0) has no linear table.
+                            if (pg.newSoft > 0)
+                                ReadLinear();
                             Thread.Sleep(sleep);
                             ReadTemp();
                             Thread.Sleep(sleep);
@@ -501,6 +503,8 @@ public partial class MainWindow : Window
                                             .ShowWindowDialogAsync(this);
                                     });
                                 }
+                                Thread.Sleep(sleep);
+                                pg.ExitService();
                             }
                             else
                             {

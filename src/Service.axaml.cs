@@ -81,6 +81,8 @@ namespace ConfiguratorPG411
         {
             InitializeComponent();
             main = mainWindow;
+            // The tables bind to linears and temperatures of this window.
+            DataContext = this;
             // In demo mode the O2 button keeps the visibility set in the markup.
             if (!main.demoMode)
             {
@@ -100,8 +102,8 @@ namespace ConfiguratorPG411
                 temperatures.Add(new Temperature(main.pg.tempetatures[i], main.pg.coef[i]));
             }
             // When newSoft > 0, or in demo mode, the wide layout is used with both tables.
-            // Otherwise the window is 220 wide and the linear, temperature and extra-settings
-            // panels are hidden.
+            // Otherwise the window is 220 wide and shows only the temperature table, across the
+            // whole width; the linear, extra-settings and STEL/TWA panels are hidden.
             if (main.pg.newSoft > 0 || mainWindow.demoMode)
             {
                 // Firmware below 5, and demo mode, hide the filter and warm-up fields.
@@ -124,9 +126,10 @@ namespace ConfiguratorPG411
                 LinearGrid.IsVisible = false;
                 Width = 220;
                 headerLbl.Content = "Температурная коррекция";
-                tempGrid.IsVisible = false;
                 dopSetGrid.IsVisible = false;
-                Grid.SetColumnSpan(LinearGrid, 3);
+                stelGrid.IsVisible = false;
+                Grid.SetColumn(tempGrid, 0);
+                Grid.SetColumnSpan(tempGrid, 4);
             }
             timer.Tick += Timer_Tick;
         }
@@ -338,13 +341,14 @@ namespace ConfiguratorPG411
                     averageTxt.Text = data[1].ToString();
                     warmTxt.Text = data[2].ToString();
                     coefFiltrTxt.Text = data[3].ToString();
-                    Thread.Sleep(MainWindow.sleep);
-                    main.pg.ExitService();
                 }
                 else
                 {
                     await MessageBoxManager.GetMessageBoxStandard("", "Не удалось считать доп настройки", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                 }
+                // Service mode is left whether or not the read succeeded.
+                Thread.Sleep(MainWindow.sleep);
+                main.pg.ExitService();
             }
             else
             {
@@ -388,6 +392,8 @@ namespace ConfiguratorPG411
                             {
                                 await MessageBoxManager.GetMessageBoxStandard("", "Не удалось запистаь", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
                             }
+                            Thread.Sleep(MainWindow.sleep);
+                            main.pg.ExitService();
                         }
                         else
                         {
@@ -492,6 +498,11 @@ namespace ConfiguratorPG411
                 // Outside demo mode, closing hands the main window back to its input-reading
                 // command.
                 main.action = "ReadInput";
+            }
+            else
+            {
+                // In demo mode it hands it back to the demo readouts.
+                main.action = "ReadDemo";
             }
             this.Close();
         }
