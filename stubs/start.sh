@@ -70,6 +70,8 @@ fi
 for _ in $(seq 100); do [ -L /dev/ttyUSB0 ] && break; sleep 0.1; done
 
 cd "$root/src/$bin"
+# The program shows and parses dates the Russian way (dd.MM.yyyy).
+export LANG=ru_RU.UTF-8
 "$app" || true
 # Entering or leaving service mode restarts the program; wait for the new instance too.
 while pgrep -f "^$app" >/dev/null; do sleep 1; done

@@ -32,7 +32,6 @@ public sealed class ServiceTests : IDisposable
     {
         using var s = new Session();
         var w = s.Window;
-        Ui.Pump(500); // the first read clears the change flags just after it returns to polling
         w.tbZavNum.Text = "ER54321";
         w.tbConcCal.Text = "120";
         w.DayCalibTxt.Text = "90";

@@ -34,6 +34,8 @@ public sealed class Session : IDisposable
     {
         Ui.Click(Window.ConnectBtn);
         Ui.WaitFor(() => Window.action == "ReadInput" && Window.SP_Parametrs.IsEnabled, "the connection");
+        // The first read clears the change flags just after it hands over to polling.
+        Ui.Pump(300);
     }
 
     public void Dispose()
