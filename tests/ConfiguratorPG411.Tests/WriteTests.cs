@@ -102,6 +102,16 @@ public class WriteTests
         Pick(0);
         Assert.Equal("20", w.tbPorog1.Text);
         Assert.Equal("50", w.tbPorog2.Text);
+
+        Pick(1);
+        Ui.Click(w.btnRecConfig);
+        Ui.Press(Ui.Box(w, "Параметры записаны успешно!"), "Ok");
+        Assert.Equal(0x30, s.Device[0x0F] & 0x30);
+        Assert.Equal(23, s.Device[0x13]);
+        WaitIdle(s);
+        Ui.Click(w.btnRead);
+        Ui.WaitFor(() => !w.readLabel.IsVisible, "the configuration read");
+        Assert.Equal("мг/м³", w.cbUnit.SelectionBoxItem);
     }
 
     [AvaloniaFact]
