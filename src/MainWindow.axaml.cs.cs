@@ -259,8 +259,8 @@ namespace ConfiguratorPG411
         }
 
         /// <summary>
-        /// Resets the interface to the disconnected state: clears the chart points, switches the
-        /// icon and Tag to "noCon" and changes the connect button tooltip.
+        /// Sets the interface up for a new connection: clears the chart points, switches the icon
+        /// and Tag to "noCon" and changes the connect button tooltip to "Отключиться".
         /// </summary>
         private void fw()
         {

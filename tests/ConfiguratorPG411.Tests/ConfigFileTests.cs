@@ -68,9 +68,7 @@ public class ConfigFileTests
             Ui.WaitFor(() => s.Window.tbPorog1.Text == "42" && s.Window.action == "ReadInput", "the threshold read");
             file = Saved(s);
         }
-        var window = new MainWindow();
-        window.Show();
-        Ui.CloseBoxes(window);
+        var window = Ui.OpenMain();
         Dialogs.Answers.Enqueue(file);
         Ui.Click(window.OpenConfigBtn);
         Ui.WaitFor(() => window.tbPorog1.Text == "42", "the fields filled from the file");
@@ -85,9 +83,7 @@ public class ConfigFileTests
         string file;
         using (var s = new Session())
             file = Saved(s);
-        var window = new MainWindow();
-        window.Show();
-        Ui.CloseBoxes(window);
+        var window = Ui.OpenMain();
         Ui.Click(window.DemoBtn);
         var import = Open(window, file);
         Ui.Click(import.checkAllBtn);

@@ -106,6 +106,18 @@ public static class Ui
         }
     }
 
+    /// <summary>
+    /// Opens the main window as the program does at start and dismisses the start-up boxes.
+    /// </summary>
+    public static MainWindow OpenMain()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Pump(100);
+        CloseBoxes(window);
+        return window;
+    }
+
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     public static IEnumerable<string> Texts(Window window) =>

@@ -16,19 +16,10 @@ namespace ConfiguratorPG411.Tests;
 
 public class MainWindowTests
 {
-    static MainWindow Open()
-    {
-        var window = new MainWindow();
-        window.Show();
-        Ui.Pump(100);
-        Ui.CloseBoxes(window);
-        return window;
-    }
-
     [AvaloniaFact]
     public void EveryFieldIsDrawnWithItsHeaderAndInput()
     {
-        var window = Open();
+        var window = Ui.OpenMain();
         var fields = window.GetLogicalDescendants().OfType<TemplatedControl>()
             .Where(c => c is SmartTextBox or SmartComboBox or ThreshTextBox).ToList();
         Assert.Equal(26, fields.Count);
@@ -47,7 +38,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public void DemoModeFillsPanelsAndMovesReadouts()
     {
-        var window = Open();
+        var window = Ui.OpenMain();
         Ui.Click(window.DemoBtn);
         Assert.Equal("Из демо", window.DemoBtn.Content);
         Assert.Equal("ER4110001", window.tbZavNum.Text);
@@ -69,7 +60,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public void ColourCirclesRecolourTheButtonsAndTheChartLine()
     {
-        var window = Open();
+        var window = Ui.OpenMain();
         Ui.Click(window.setGreen);
         Assert.Equal(Color.Parse("#04DE85"), ((ISolidColorBrush)window.ConnectBtn.Background!).Color);
         Assert.Equal(new Thickness(2), window.setGreen.BorderThickness);
@@ -93,7 +84,7 @@ public class MainWindowTests
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0x1ED);
         string path = Environment.GetEnvironmentVariable("PATH")!;
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        var window = Open();
+        var window = Ui.OpenMain();
         try
         {
             foreach (var button in new[] { window.userManualBtn, window.htmlBtn, window.docBtn, window.pdfBtn })
@@ -119,7 +110,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public void MinimiseAndDragByTheHeader()
     {
-        var window = Open();
+        var window = Ui.OpenMain();
         window.MouseDown(new Point(300, 10), MouseButton.Left);
         window.MouseUp(new Point(300, 10), MouseButton.Left);
         Ui.Click(window.MinimButton);

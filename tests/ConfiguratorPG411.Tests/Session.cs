@@ -20,10 +20,7 @@ public sealed class Session : IDisposable
     {
         Dialogs.Answers.Clear();
         Device = Device.Start(Link, options);
-        Window = new MainWindow();
-        Window.Show();
-        Ui.Pump(100);
-        Ui.CloseBoxes(Window);
+        Window = Ui.OpenMain();
         Window.cbPort.Items.Add(Link);
         Window.cbPort.SelectedItem = Link;
         if (connect)

@@ -142,9 +142,7 @@ public class WriteTests
             Assert.Equal("Выключить звук", ToolTip.GetTip(w.MuteBtn));
         }
 
-        var demo = new MainWindow();
-        demo.Show();
-        Ui.CloseBoxes(demo);
+        var demo = Ui.OpenMain();
         Ui.Click(demo.DemoBtn);
         foreach (string tag in new[] { "sound", "mute", "sound" })
         {
