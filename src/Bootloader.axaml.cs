@@ -375,16 +375,14 @@ namespace ConfiguratorPG411
 
                 for (i = 0; i < StrCount; i++)// парсинг блока рекордов
                 {
+                    // At i = 0 the record that set the flag took the last slot of the previous
+                    // page, so this page starts at slot 0 as any other.
                     if (UpperAddressFlag)
                     {
                         UpperAddressFlag = false;
                         if (i > 0)
                         {
                             i--;
-                        }
-                        else
-                        {
-                            i = (int)StrCount - 1;
                         }
                     }
                     // Each record is taken to run from its ':' up to a CR that is followed by one
@@ -465,7 +463,8 @@ namespace ConfiguratorPG411
 
                     // Type 2 (extended segment address) raises the upper address part used for the
                     // following pages. The flag makes the next pass step i back, so this record
-                    // does not take one of the page's StrCount data slots.
+                    // does not take one of the page's StrCount data slots; in a page's last slot it
+                    // only ends that page one record early.
                     if (TempStruct.RecType == 2)
                     {
                         UpperAddressFlag = true;
@@ -677,11 +676,13 @@ namespace ConfiguratorPG411
         }
 
         /// <summary>
-        /// The port is closed and the worker is asked to cancel before the window closes.
+        /// The port is closed, its polling stopped and the worker asked to cancel before the window
+        /// closes.
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Device.port.ClosePort();
+            timerCheckComPort.Stop();
             timerWritingFlash.Stop();
             BgWorker_communication.CancelAsync();
             GC.Collect();
@@ -819,12 +820,17 @@ namespace ConfiguratorPG411
 
         /// <summary>
         /// Runs on the UI thread after DoWork returns and acts on the result that DoWork stored in
-        /// the shared field.
+        /// the shared field. A DoWork that threw, e.g. on a port that is gone, stored none, and
+        /// counts as no response.
         /// </summary>
         private void BgWorker_communication_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
             timerWritingFlash.Stop();
             SwitchMode(1);
+            if (e.Error != null)
+            {
+                result = WritingResult.NoResponse;
+            }
 
             switch (result)
             {
@@ -1164,8 +1170,8 @@ namespace ConfiguratorPG411
                 return;
             }
 
-            // Polling stops here and is restarted by RunWorkerCompleted or on the error paths that
-            // call it.
+            // Polling stops here and is restarted by RunWorkerCompleted, and where the file is
+            // refused.
             timerCheckComPort.Stop();
 
             SwitchMode(3);
@@ -1191,6 +1197,7 @@ namespace ConfiguratorPG411
                 if (CheckHexFile() != 0)
                 {
                     SwitchMode(1);
+                    timerCheckComPort.Start();
                     return;
                 }
             }
@@ -1200,6 +1207,7 @@ namespace ConfiguratorPG411
                 .GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterOwner)
                 .ShowWindowDialogAsync(this);
                 SwitchMode(1);
+                timerCheckComPort.Start();
                 Result_Out(Device.OperationResult.Fail);
                 return;
             }
@@ -1212,6 +1220,7 @@ namespace ConfiguratorPG411
             {
                 Result_Out(Device.OperationResult.Fail);
                 SwitchMode(1);
+                timerCheckComPort.Start();
                 return;
             }
 

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using PG_411_Configurator;
 
 namespace ConfiguratorPG411.Tests;
@@ -24,6 +25,10 @@ public class BootloaderTests
     }
 
     static string Log(Bootloader b) => string.Join("|", b.richTextBoxOutput.Items.Cast<string>());
+
+    /// <summary>The timer that shows what the device sends unasked.</summary>
+    static DispatcherTimer Polling(Bootloader b) =>
+        (DispatcherTimer)typeof(Bootloader).GetField("timerCheckComPort", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(b)!;
 
     /// <summary>The window's key, read at run time.</summary>
     static byte[] Key(Bootloader b) =>
@@ -83,6 +88,7 @@ public class BootloaderTests
         Ui.Click(b.CloseButton);
         Ui.Pump(50);
         Assert.False(PG_411_Configurator.Device.port.Port.IsOpen);
+        Assert.False(Polling(b).IsEnabled);
     }
 
     /// <summary>
@@ -153,6 +159,7 @@ public class BootloaderTests
     [InlineData("stop", "continue")]
     [InlineData("refuse", "continue")]
     [InlineData("refuse", "write")]
+    [InlineData("unplug", "continue")]
     public void InterruptedWriteResumesOrStartsOver(string interrupt, string then)
     {
         using var s = new Session();
@@ -162,6 +169,14 @@ public class BootloaderTests
         Ui.WaitFor(() => s.Device.Pages.Count >= 3, "the first pages");
         if (interrupt == "stop")
             Ui.Click(b.btnStop);
+        else if (interrupt == "unplug")
+        {
+            // The port goes while the window waits for the reply to a page.
+            s.Device.RefuseReply = "";
+            s.Device.RefusePages = 1;
+            Ui.WaitFor(() => s.Device.RefusePages == 0, "the unanswered page");
+            PG_411_Configurator.Device.port.Port.Close();
+        }
         else
             s.Device.RefusePages = 4;
         Ui.WaitFor(() => b.btnContinue.IsEnabled, "the end of the run");
@@ -174,7 +189,8 @@ public class BootloaderTests
             Ui.WaitFor(() => Log(b).Split("Bootloader start").Length == 3, "the reply to the reset");
         }
         else
-            Assert.Contains("Error occured while writing flash", Log(b));
+            Assert.Contains(interrupt == "unplug" ? "No response from device" : "Error occured while writing flash", Log(b));
+        Assert.DoesNotContain("Firmware loaded", Log(b));
         Assert.True(s.Device.BootloaderMode);
         int done = s.Device.Pages.Count;
         Assert.InRange(done, 3, 47);
@@ -184,6 +200,8 @@ public class BootloaderTests
         {
             if (e.Property == ContentControl.ContentProperty) shown.Add((string)e.NewValue!);
         };
+        if (interrupt == "unplug")
+            Ui.Click(b.btnConnect);
         if (then == "continue")
             Ui.Click(b.btnContinue);
         else
@@ -233,8 +251,8 @@ public class BootloaderTests
 
     /// <summary>
     /// Page addresses: a page takes the address of its first data record plus the count of type 02
-    /// records so far in bits 16 and up; types 02, 03, 04 and 05 take no record slot; type 01 ends
-    /// the file.
+    /// records so far in bits 16 and up; types 02, 03, 04 and 05 take no record slot, and one in a
+    /// page's last slot ends that page; type 01 ends the file.
     /// </summary>
     [AvaloniaFact]
     public void RecordTypesSetPageAddresses()
@@ -249,16 +267,19 @@ public class BootloaderTests
             Line(5, 0, [0x08, 0x00, 0x40, 0x00]),
             .. Records(36, 4, 0x0140),
             Line(3, 0, [0, 0, 0, 0]),
-            .. Records(40, 2, 0x0180),
+            .. Records(40, 7, 0x0180),
+            Line(2, 0, [0x20, 0x00]),
+            .. Records(47, 2, 0x0000),
             Eof,
-            .. Records(42, 2, 0x01A0)]));
+            .. Records(49, 2, 0x0020)]));
         WaitIdle(b, "the end of the write");
 
         var pages = s.Device.Pages;
-        Assert.Equal([0x4000u, 0x10000u, 0x10100u], pages.Keys);
+        Assert.Equal([0x4000u, 0x10000u, 0x10100u, 0x20000u], pages.Keys);
         Assert.Equal(Page(b, 0, 16), pages[0x4000]);
         Assert.Equal(Page(b, 16, 16), pages[0x10000]);
-        Assert.Equal(Page(b, 32, 10), pages[0x10100]);
+        Assert.Equal(Page(b, 32, 15), pages[0x10100]);
+        Assert.Equal(Page(b, 47, 2), pages[0x20000]);
         Close(b);
     }
 
@@ -283,6 +304,7 @@ public class BootloaderTests
         if (message == "box")
             Ui.Press(Ui.Box(b, ""), "Ok");
         WaitIdle(b, "the refusal");
+        Assert.True(Polling(b).IsEnabled);
         Assert.Contains(message == "box" ? "FAIL" : message, Log(b));
         Assert.Empty(s.Device.Pages);
         Close(b);
