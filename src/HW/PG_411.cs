@@ -106,8 +106,8 @@ namespace ConfiguratorPG411.HW
         short ID = 1041;
         /// <summary>
         /// A shared buffer for all requests. ReadAll and ReadInput replace it with larger arrays,
-        /// and WriteDeviceNumber and WriteDate replace it with two-element arrays. After that,
-        /// methods that write to index 2 or higher throw until the buffer is reassigned.
+        /// and WriteDeviceNumber and WriteDate copy their two words into it, so it never holds
+        /// fewer than the 25 registers the writes use.
         /// </summary>
         [XmlIgnore]
         short[] response = new short[25];
@@ -377,9 +377,8 @@ namespace ConfiguratorPG411.HW
         /// <param name="resp3"></param>
         private void ConvertReadVersion(ushort resp1, ushort resp2, ushort resp3)
         {
-            // A 0xFFFF in resp1 leaves tempStr[0] null. VersionToString then compares null with
-            // "ffff", finds them different, and reads the Length of null. resp2 and resp3 are
-            // formatted without that check.
+            // A 0xFFFF in resp1 leaves tempStr[0] null, which VersionToString shows as absent, as
+            // it shows "ffff". resp2 and resp3 are formatted without that check.
             string[] tempStr = new string[3];
             if (resp1 != 0xFFFF)
             {
@@ -396,16 +395,16 @@ namespace ConfiguratorPG411.HW
         /// <summary>
         /// Turns a hex string of one 16-bit word into "v.HH.LL", where each byte is shown in
         /// decimal with at least two digits. Example: "413" is padded to "0413", giving bytes 0x04
-        /// and 0x13 and the result "v.04.19". "ffff" gives "Отсутствует".
+        /// and 0x13 and the result "v.04.19". "ffff" or null gives "Отсутствует".
         /// </summary>
         private string VersionToString(string version)
         {
-            if (version != "ffff")
+            if (version != null && version != "ffff")
             {
                 string[] tempStr = new string[2];
-                // Only one zero is added, so three hex digits become four. A value below 0x100
-                // stays shorter than four characters and Remove(2, 2) throws.
-                if (version.Length < 4)
+                // Zeros are added up to four hex digits, so a value below 0x100 such as "9"
+                // becomes "0009".
+                while (version.Length < 4)
                 {
                     version = "0" + version;
                 }
@@ -508,10 +507,14 @@ namespace ConfiguratorPG411.HW
                     ConvertReadVersion((ushort)response[3], (ushort)response[4], (ushort)response[5]);
                     // version[2] has the form "v.AA.BB", so Split('.')[1] is the major part and
                     // [2] the minor part. Example: FW word 0x0413 gives "v.04.19", which yields
-                    // major 4, minor 19 and newSoft 5. If the firmware register reads 0xFFFF,
-                    // version[2] is "Отсутствует", Split gives a single element and indexing [1]
-                    // throws.
-                    if(((Convert.ToInt32(version[2].Split('.')[1])>= 4) & (Convert.ToInt32(version[2].Split('.')[2]) >= 19)))
+                    // major 4, minor 19 and newSoft 5; a later major, such as 5.02, is above every
+                    // 4.xx. If the firmware register reads 0xFFFF, version[2] is "Отсутствует",
+                    // which has no parts, and the device is taken as the oldest firmware.
+                    if (!version[2].Contains('.'))
+                    {
+                        newSoft = 0;
+                    }
+                    else if(((Convert.ToInt32(version[2].Split('.')[1]) > 4) | (Convert.ToInt32(version[2].Split('.')[1]) == 4) & (Convert.ToInt32(version[2].Split('.')[2]) >= 19)))
                     {
                         newSoft = 5;
                     }
@@ -1486,7 +1489,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool WriteDeviceNumber()
         {
-            response = ConvertWriteDeviceNumber();
+            ConvertWriteDeviceNumber().CopyTo(response, 0);
             if (Modbus.SendFc16(modbus_address, 0x0001, 0x0002, response))
             {
                 return true;
@@ -1731,7 +1734,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                response = ConvertWriteDate();
+                ConvertWriteDate().CopyTo(response, 0);
                 if (Modbus.SendFc16(modbus_address, 0x001C, 0x0002, response))
                 {
                     System.Threading.Thread.Sleep(MainWindow.sleep);
@@ -1752,9 +1755,9 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool WriteModbus()
         {
-            // Writes the current modbus_address to register 0x06 at that same address, so only an
-            // address already in use is written again.
-            if (Modbus.SendFc6(modbus_address, 0x0006, modbus_address))
+            // Writes modbus_address to register 0x06 through address 255, which the device answers
+            // whatever its own address, so modbus_address is the new address to use.
+            if (Modbus.SendFc6(255, 0x0006, modbus_address))
             {
                 return true;
             }
@@ -1925,8 +1928,7 @@ namespace ConfiguratorPG411.HW
         public bool NewBattery()
         {
             // Service mode and the command code go to the status register 0x07. If entering
-            // service mode fails, the command is skipped, but the exit is still sent and the
-            // method returns true.
+            // service mode fails, the command is skipped and the method returns false.
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
@@ -1934,6 +1936,10 @@ namespace ConfiguratorPG411.HW
                 {
                     return false;
                 }
+            }
+            else
+            {
+                return false;
             }
             System.Threading.Thread.Sleep(MainWindow.sleep);
             ExitService();
@@ -1965,6 +1971,10 @@ namespace ConfiguratorPG411.HW
                 {
                     return false;
                 }
+            }
+            else
+            {
+                return false;
             }
             System.Threading.Thread.Sleep(MainWindow.sleep);
             ExitService();

@@ -92,7 +92,9 @@ namespace ConfiguratorPG411.HW
             };
             if (await MessageBoxManager.GetMessageBoxCustom(box).ShowWindowDialogAsync(window) == "Да")
             {
-                string curPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName).Replace(" ", @"\");
+                // The program's folder: the download goes there, and the commands that replace the
+                // program run there, wherever the program was started from.
+                string curPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
                     string curExec = @"""Конфигуратор ПГ TELVIVAN-411.exe""";
@@ -105,6 +107,7 @@ namespace ConfiguratorPG411.HW
                     {
                         FileName = "cmd.exe",
                         Arguments = $@"/c timeout /t 2 && del {curExec} /q && rename {newExec} {curExec} && {curExec}",
+                        WorkingDirectory = curPath,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true
                     });
@@ -121,7 +124,7 @@ namespace ConfiguratorPG411.HW
 
                     try
                     {
-                        using (FileStream zipToOpen = new FileStream(newExec, FileMode.Open))
+                        using (FileStream zipToOpen = new FileStream(curPath + "/" + newExec, FileMode.Open))
                         {
                             using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read))
                             {
@@ -136,11 +139,12 @@ namespace ConfiguratorPG411.HW
                                     curFile.ExtractToFile(curPath + "/" + curExec + "_new");
                             }
                         }
-                        File.Delete(newExec);
+                        File.Delete(curPath + "/" + newExec);
                         Process.Start(new ProcessStartInfo
                         {
                             FileName = "bash",
                             Arguments = $"-c \"sleep 2 && rm \"{curExec}\" && mv \"{curExec}_new\" \"{curExec}\" && chmod +x \"{curExec}\" && ./\"{curExec}\"\"",
+                            WorkingDirectory = curPath,
                             WindowStyle = ProcessWindowStyle.Hidden,
                             CreateNoWindow = true,
                             UseShellExecute = false
@@ -149,6 +153,9 @@ namespace ConfiguratorPG411.HW
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.ToString());
+                        // Nothing would start the program again, so it stays open and says so.
+                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось обновить конфигуратор\n" + ex.Message, ButtonEnum.Ok, icon: Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(window);
+                        return;
                     }
                 }
                 Environment.Exit(0);

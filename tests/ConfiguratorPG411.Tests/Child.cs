@@ -51,9 +51,9 @@ public static class Child
     /// <summary>
     /// Runs this assembly's entry point in a child process and returns its exit code and output.
     /// </summary>
-    public static (int Code, string Output) Run(string fileName, IEnumerable<string> arguments, IDictionary<string, string>? environment = null)
+    public static (int Code, string Output) Run(string fileName, IEnumerable<string> arguments, IDictionary<string, string>? environment = null, string? workingDirectory = null)
     {
-        var info = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        var info = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, WorkingDirectory = workingDirectory ?? AppContext.BaseDirectory };
         foreach (string argument in arguments)
             info.ArgumentList.Add(argument);
         foreach (var (key, value) in environment ?? new Dictionary<string, string>())

@@ -152,6 +152,64 @@ public class ConnectionTests
         }
     }
 
+    /// <summary>A version word below 0x100 is padded to four digits; 0xFFFF shows as absent.</summary>
+    [Theory]
+    [InlineData(0x03, 0x0009, "v.00.09", 5)]
+    [InlineData(0x03, 0xFFFF, "Отсутствует", 5)]
+    [InlineData(0x05, 0xFFFF, "Отсутствует", 0)]
+    public void IdentificationShowsShortAndAbsentVersionWords(int register, int word, string shown, int tier)
+    {
+        string link = Path.Combine(TestApp.Home, "ttyVersion");
+        using var device = Device.Start(link);
+        device[register] = (ushort)word;
+        var pg = new PG_411 { portName = link };
+        Assert.True(pg.OpenPort());
+        try
+        {
+            Assert.True(pg.Identification());
+            Assert.Equal(shown, pg.version[register - 3]);
+            Assert.Equal(tier, pg.newSoft);
+        }
+        finally
+        {
+            pg.ClosePort();
+        }
+    }
+
+    /// <summary>
+    /// Writes that follow a two-word write still have their buffer; the Modbus address is changed
+    /// to the one set; commands that cannot enter service mode say so.
+    /// </summary>
+    [Fact]
+    public void WritesKeepTheBufferChangeTheAddressAndReportAFailedServiceMode()
+    {
+        string link = Path.Combine(TestApp.Home, "ttyWrites");
+        using var device = Device.Start(link);
+        var pg = new PG_411 { portName = link, discret = 1 };
+        Assert.True(pg.OpenPort());
+        try
+        {
+            pg.device_number = 777;
+            Assert.True(pg.WriteDeviceNumber());
+            pg.porogs = ["10", "40", "90"];
+            Assert.True(pg.WritePorog());
+            Assert.Equal((777, 40), (device[0x02], (int)device[0x14]));
+
+            pg.modbus_address = 17;
+            Assert.True(pg.WriteModbus());
+            Assert.Equal(17, device[0x06]);
+            Assert.True(pg.Identification());
+
+            pg.modbus_address = 9;
+            Assert.False(pg.NewBattery());
+            Assert.False(pg.ResetArchive());
+        }
+        finally
+        {
+            pg.ClosePort();
+        }
+    }
+
     [Fact]
     public void ReadAllDecodesDiscretenessSignedThresholdsFormulaAndUnit()
     {

@@ -28,12 +28,29 @@ public class UpdateTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    (int Code, string Output) Check(string answer, bool resolvable = true)
+    (int Code, string Output) Check(string answer, bool resolvable = true, string? folder = null)
     {
         string hosts = Path.Combine(dir, "hosts");
         File.WriteAllText(hosts, "127.0.0.1 localhost\n" + (resolvable ? "127.0.0.1 updates.example\n" : ""));
         return Child.Run("unshare", ["-m", "--propagation", "private", "sh", "-c", "mount --bind \"$0\" /etc/hosts && exec \"$@\"",
-            hosts, Child.Program, "update", answer], new Dictionary<string, string> { ["SSL_CERT_FILE"] = Path.Combine(dir, "cert.pem") });
+            hosts, folder == null ? Child.Program : Path.Combine(folder, Path.GetFileName(Child.Program)), "update", answer],
+            new Dictionary<string, string> { ["SSL_CERT_FILE"] = Path.Combine(dir, "cert.pem") }, folder == null ? null : "/");
+    }
+
+    /// <summary>
+    /// The program in a folder whose name has a space: its own copy of the executable, links to
+    /// the rest.
+    /// </summary>
+    string SpacedFolder()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(dir, "program folder")).FullName;
+        foreach (string entry in Directory.GetFileSystemEntries(AppContext.BaseDirectory))
+        {
+            string target = Path.Combine(folder, Path.GetFileName(entry));
+            if (entry == Child.Program) File.Copy(entry, target);
+            else File.CreateSymbolicLink(target, entry);
+        }
+        return folder;
     }
 
     [Fact]
@@ -77,26 +94,33 @@ public class UpdateTests : IDisposable
         Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, "Configurator_PG_ZENTARIA-411_new")));
     }
 
-    [Fact]
-    public void YesDownloadsTheLinuxZipAndRunsTheReplacementStep()
+    /// <summary>
+    /// elsewhere: the program's folder has a space in its name and the program is started from
+    /// another folder.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void YesDownloadsTheLinuxZipAndRunsTheReplacementStep(bool elsewhere)
     {
         server.Version = "9.0";
-        string program = Path.Combine(AppContext.BaseDirectory, "Configurator_PG_ZENTARIA-411");
-        string marker = Path.Combine(AppContext.BaseDirectory, "replaced.txt");
+        string? folder = elsewhere ? SpacedFolder() : null;
+        string program = Path.Combine(folder ?? AppContext.BaseDirectory, "Configurator_PG_ZENTARIA-411");
+        string marker = Path.Combine(folder ?? AppContext.BaseDirectory, "replaced.txt");
         using (var zip = ZipFile.Open(Path.Combine(dir, "konfigurator-pg-zentaria-411-linux.zip"), ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry("Configurator_PG_ZENTARIA-411").Open()))
             writer.Write("#!/bin/sh\necho replaced > replaced.txt\n");
         File.WriteAllText(program, "old");
         try
         {
-            var (code, output) = Check("Да");
+            var (code, output) = Check("Да", folder: folder);
             Assert.Equal(0, code);
             Assert.Contains("Найдена новая версия конфигуратора", output);
             for (int i = 0; i < 100 && !File.Exists(marker); i++)
                 Thread.Sleep(100);
             Assert.True(File.Exists(marker), "the replaced program ran");
             Assert.StartsWith("#!/bin/sh", File.ReadAllText(program));
-            Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, "konfigurator-pg-zentaria-411-linux.zip")));
+            Assert.False(File.Exists(Path.Combine(folder ?? AppContext.BaseDirectory, "konfigurator-pg-zentaria-411-linux.zip")));
         }
         finally
         {
