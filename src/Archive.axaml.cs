@@ -252,40 +252,36 @@ namespace ConfiguratorPG411
         }
         private void ReadUnread()
         {
-            // The whole read and decode runs inside one UI-thread invocation, so the window does
-            // not repaint until it finishes. The nested Invoke calls run inline on that same
-            // thread.
-            Dispatcher.UIThread.Invoke(() =>
+            // The read and decode run on this worker, as in ReadAll; only the controls are set
+            // through the UI thread, so the window repaints meanwhile.
+            // As in ReadAll, -1 discounts the failed parse at the end of the buffer.
+            int errorCount = -1; printText("Чтение непрочитанных записей");
+            if (main.demoMode == false)
             {
-                // As in ReadAll, -1 discounts the failed parse at the end of the buffer.
-                int errorCount = -1; printText("Чтение непрочитанных записей");
-                if (main.demoMode == false)
-                {
-                    ReadArchiveUnread();
-                    Dispatcher.UIThread.Invoke(() =>{ return labelWait.Content = "Идет расшифровка..."; });
-                    Dispatcher.UIThread.Invoke(() => { return progressRead.Maximum = buffer.Length; });
+                ReadArchiveUnread();
+                Dispatcher.UIThread.Invoke(() =>{ return labelWait.Content = "Идет расшифровка..."; });
+                Dispatcher.UIThread.Invoke(() => { return progressRead.Maximum = buffer.Length; });
 
-                    // Records are 16 bytes apart. The inner while also resyncs on the next 0x24
-                    // marker when bytes are missing or shifted.
-                    for (int j = 0; j < buffer.Length; j += 16)
+                // Records are 16 bytes apart. The inner while also resyncs on the next 0x24
+                // marker when bytes are missing or shifted.
+                for (int j = 0; j < buffer.Length; j += 16)
+                {
+                    while (j < buffer.Length && buffer[j] != 0x24)
+                        j++;
+                    if (!ParseRec(buffer, j))
                     {
-                        while (j < buffer.Length && buffer[j] != 0x24)
-                            j++;
-                        if (!ParseRec(buffer, j))
-                        {
-                            errorCount++;
-                        }
-                        Dispatcher.UIThread.Invoke(() => { return progressRead.Value = j; });
+                        errorCount++;
                     }
-                    if (errorCount > 0)
-                    {
-                        printText("Не удалось расшифровать " + errorCount.ToString() + " записей");
-                    }
-                    RefreshGrid();
+                    Dispatcher.UIThread.Invoke(() => { return progressRead.Value = j; });
                 }
-                else Thread.Sleep(500);
-                labelWait.IsVisible = false; printText("Чтение завершено");
-            });
+                if (errorCount > 0)
+                {
+                    printText("Не удалось расшифровать " + errorCount.ToString() + " записей");
+                }
+                Dispatcher.UIThread.Invoke(() => { RefreshGrid(); });
+            }
+            else Thread.Sleep(500);
+            Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; }); printText("Чтение завершено");
         }
         private void ReadOnNumber()
         {
@@ -390,10 +386,10 @@ namespace ConfiguratorPG411
                     printText("Чтение с " + dtStart.ToString("dd.MM.yyyy hh:mm") + " по " + dtEnd.ToString("dd.MM.yyyy hh:mm"));
                 });
                 uint[] date = new uint[2];
-                // The entered local dates are converted to Unix seconds for the device. The
-                // implicit DateTimeOffset conversion applies the machine's local offset.
-                date[0] = (uint)((DateTimeOffset)dtStart - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero)).TotalSeconds;
-                date[1] = (uint)((DateTimeOffset)dtEnd - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero)).TotalSeconds;
+                // The entered dates are converted to seconds since 1970 as they stand, with no time
+                // zone shift, as the device counts its clock and ParseRec reads it back.
+                date[0] = (uint)(dtStart - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
+                date[1] = (uint)(dtEnd - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
                 if (main.demoMode == false)
                 {
                     ReadArchiveDate(date);

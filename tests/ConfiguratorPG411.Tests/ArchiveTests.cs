@@ -130,14 +130,36 @@ public class ArchiveTests
         Assert.Equal(5, t.Rows.Count);
     }
 
+    /// <summary>
+    /// On a machine east of UTC (the device's clock counts local time): the window repaints while
+    /// the unread records are read, and a day read by date is that day of the device's clock.
+    /// </summary>
     [AvaloniaFact]
     public void OldFirmwareReadsUnreadAndByDate()
+    {
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Moscow");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            ReadUnreadAndByDate();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    static void ReadUnreadAndByDate()
     {
         using var t = new ArchiveSession(new DeviceOptions { Firmware = 0x0307 });
         var a = t.A;
         var records = t.S.Device.Records;
         Assert.True(a.ReadUnreadBtn.IsVisible && a.dateGrid.IsVisible);
-        t.Read(a.ReadUnreadBtn);
+        Ui.Click(a.ReadUnreadBtn);
+        Ui.WaitFor(() => a.progressRead.Value > 0 && a.labelWait.IsVisible, "the progress of the read");
+        Ui.WaitFor(() => t.Log.Contains("Чтение завершено") && !a.labelWait.IsVisible, "the read");
         Assert.Equal(Enumerable.Range(275, 25).Select(i => (uint)i), t.Rows.Select(r => r.ID));
         Assert.DoesNotContain(t.Log, l => l.StartsWith("Не удалось"));
         Assert.Equal(0u, t.S.Device.UnreadCount);
@@ -148,7 +170,7 @@ public class ArchiveTests
         a.dateStart.Text = day.ToString("ddMMyyyy");
         a.dateEnd.Text = day.AddDays(1).ToString("ddMMyyyy");
         t.Read(a.ReadDateBtn);
-        long from = new DateTimeOffset(day).ToUnixTimeSeconds(), to = from + 86400;
+        long from = (long)(day - DateTime.UnixEpoch).TotalSeconds, to = from + 86400;
         var expected = Enumerable.Range(0, records.Count).Where(i => records[i].Time >= from && records[i].Time <= to);
         Assert.Equal(expected.Select(i => (uint)i), t.Rows.Select(r => r.ID));
         Assert.InRange(t.Rows.Count, 140, 150);
