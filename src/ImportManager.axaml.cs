@@ -630,6 +630,8 @@ namespace ConfiguratorPG411
                             progressBar.Value++;
                         }
                     }
+                    if (checkboxMolar.IsChecked == true) progressBar.Value++;
+                    if (checkboxConcCalib.IsChecked == true) progressBar.Value++;
                 });
             }
             // A short pause on the worker thread before the overlay is hidden.

@@ -227,6 +227,11 @@ namespace ConfiguratorPG411
             // device read failed.
             if (pg.ReadAll(ref statusList, ref errorList) || isImport)
             {
+                // The pause before reading the configuration uses the same sleep as the other device
+                // reads, so requests are spaced out on the port. Both run on this worker, before
+                // the UI is filled.
+                Thread.Sleep(sleep);
+                pg.ReadConfiguration();
                 // Invoke blocks this worker thread until the UI has been filled, so true is
                 // returned only after the controls hold the new values.
                 Dispatcher.UIThread.Invoke(() =>
@@ -293,10 +298,6 @@ namespace ConfiguratorPG411
             {
                 AutoCalibCheck.IsChecked = false;
             }
-            // The pause before reading the configuration uses the same sleep as the other device
-            // reads, so requests are spaced out on the port.
-            Thread.Sleep(sleep);
-            pg.ReadConfiguration();
             ReadConfiguration();
 
             // Slot 14 is compared against the exact text "Звук выключен"; any other value, null

@@ -27,12 +27,13 @@ namespace ConfiguratorPG411
             bool ret = true;
             action = "ReadAll";
             // The whole check-and-write sequence runs through the UI thread dispatcher because it
-            // reads control values. ret is set inside the async lambda, so a value assigned after
-            // its first await may not be seen by the return below.
+            // reads control values. This worker waits for the async lambda to finish, message
+            // boxes included, so the return below sees every value it assigns to ret.
             Dispatcher.UIThread.Invoke(async () =>
             {
-                
-                if (!string.IsNullOrEmpty(tbPorog1.Text) && !string.IsNullOrEmpty(tbPorog2.Text) && !string.IsNullOrEmpty(tbPorog3.Text) && !string.IsNullOrEmpty(tbConcCal.Text) && !string.IsNullOrEmpty(tbDeathZone.Text) && !string.IsNullOrEmpty(DayCalibTxt.Text))
+                // Every field parsed below must hold a number.
+                bool filled(string text) => double.TryParse(text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+                if (filled(tbPorog1.Text) && filled(tbPorog2.Text) && filled(tbPorog3.Text) && filled(tbConcCal.Text) && filled(tbDeathZone.Text) && !string.IsNullOrEmpty(DayCalibTxt.Text) && filled(tbDiapRW.Text) && filled(tbMolar.Text) && filled(TbTempCPU.Text))
                 {
                     double porog1 = ParseNum(tbPorog1.Text);
                     double porog2 = ParseNum(tbPorog2.Text);
@@ -42,8 +43,7 @@ namespace ConfiguratorPG411
                     double concKorrect = ParseNum(tbConcCal.Text);
                     double deadZone = ParseNum(tbDeathZone.Text);
 
-                    // short.Parse throws on empty or non-numeric text; this field is not part of
-                    // the empty-field check above.
+                    // short.Parse throws on text that is not a whole number.
                     short TempCPUADC = short.Parse(TbTempCPU.Text);
 
                     // A positive threshold must lie above the dead zone unless it is zero; a
@@ -103,8 +103,8 @@ namespace ConfiguratorPG411
                                 pg.dead_zone = tbDeathZone.Text;
 
                                 // Every write needs service mode first. Service mode is left at
-                                // the end whether the write succeeded or not, except where an
-                                // early return skips it.
+                                // the end whether the write succeeded or not, and before each
+                                // early return.
                                 if (!pg.Service())
                                 {
                                     Dispatcher.UIThread.Invoke(async () => {
@@ -131,8 +131,8 @@ namespace ConfiguratorPG411
                                                     {
                                                         await Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать периодичность записи в архив" + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         ret = false;
-                                                        // Returning here skips ExitService, so the device
-                                                        // may stay in service mode after this failure.
+                                                        Thread.Sleep(sleep);
+                                                        pg.ExitService();
                                                         return;
                                                     }
                                                 }
@@ -148,6 +148,8 @@ namespace ConfiguratorPG411
                                                     {
                                                         Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать количество дней до корректировки." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                                                         ret = false;
+                                                        Thread.Sleep(sleep);
+                                                        pg.ExitService();
                                                         return;
                                                     }
                                                 }
@@ -189,13 +191,10 @@ namespace ConfiguratorPG411
                                             else
                                             {
                                                 Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Не удалось записать параметры." + "\n" + Modbus.message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
+                                                ret = false;
                                             }
                                             Thread.Sleep(sleep);
                                             pg.ExitService();
-                                            // Reports success to the caller even when
-                                            // WriteConfiguration failed; only the message box
-                                            // shows the error.
-                                            ret = true;
                                         }
                                 }
                             }
@@ -219,7 +218,7 @@ namespace ConfiguratorPG411
                     Dispatcher.UIThread.Invoke(async () => { await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Заполните все поля параметров прибора", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this); });
                     ret = false;
                 }
-            });
+            }).Wait();
             return ret;
         }
 

@@ -736,15 +736,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Allows only the digits 0-9, backspace and the letters E, R, e, r. Convert.ToChar throws when
-    /// e.Text is not exactly one character.
+    /// Allows only the digits 0-9, backspace and the letters E, R, e, r. Input of several
+    /// characters at once, as an IME may send, is refused if any of them is not allowed.
     /// </summary>
     private void TextInput(object? sender, TextInputEventArgs e)
     {
-        char symb = Convert.ToChar(e.Text);
-        if ((symb <= 47 || symb >= 58) && !(symb == 8 || symb == 'E' || symb == 'R' || symb == 'e' || symb == 'r'))
+        foreach (char symb in e.Text ?? "")
         {
-            e.Handled = true;
+            if ((symb <= 47 || symb >= 58) && !(symb == 8 || symb == 'E' || symb == 'R' || symb == 'e' || symb == 'r'))
+            {
+                e.Handled = true;
+            }
         }
     }
 

@@ -41,9 +41,6 @@ namespace ConfiguratorPG411
         {
             if (sender is TextBox tb)
             {
-                // Convert.ToChar throws unless e.Text is exactly one character, so this handler
-                // only suits single-character input events.
-                char character = Convert.ToChar(e.Text);
                 var max = Int32.MaxValue;
 
                 // The length cap counts characters before the comma only loosely: with a comma
@@ -60,9 +57,13 @@ namespace ConfiguratorPG411
                 }
                 // Accepts digits, backspace, comma, minus and dot; anything else is swallowed.
                 // When Tag holds an int, a digit is also refused once the insertion index passes
-                // it, so Tag caps the length of the typed value.
-                if ((character > '/' && character < ':') || character is (char)8 or ',' or '-' or '.') { if (index > max) { e.Handled = true; } }
-                else { e.Handled = true; }
+                // it, so Tag caps the length of the typed value. Input of several characters at
+                // once, as an IME may send, is refused if any of them is.
+                foreach (char character in e.Text ?? "")
+                {
+                    if ((character > '/' && character < ':') || character is (char)8 or ',' or '-' or '.') { if (index > max) { e.Handled = true; } }
+                    else { e.Handled = true; }
+                }
             }
 
         }
@@ -633,9 +634,8 @@ namespace ConfiguratorPG411
                         cbUnit.SelectedItem = cbUnit.Items[1];
                         break;
                 }
-                // The discreteness switch reads pg, not pgDemo. Discreteness 1, 10 and 100 map to
-                // items 0, 1 and 2.
-                switch (pg.discret)
+                // Discreteness 1, 10 and 100 map to items 0, 1 and 2.
+                switch (pgDemo.discret)
                 {
                     case 1:
                         cbDiscret.SelectedItem = cbDiscret.Items[0];

@@ -84,7 +84,7 @@ namespace ConfiguratorPG411
                             fileName = parts[0];
                             // Reached only when the name has no dot; the whole name becomes the
                             // file name and no subfolder is made.
-                            folderParts = parts.Take(parts.Length).ToArray();
+                            folderParts = parts.Take(parts.Length - 1).ToArray();
                         }
 
                         // Формируем подкаталог и его полный путь

@@ -164,7 +164,11 @@ namespace ConfiguratorPG411
                 box.AddHandler(textChangedEvent, textChanged);
             }
 
-            static Bitmap LoadBitmap(string uri) => new(AssetLoader.Open(new Uri(uri)));
+            static Bitmap LoadBitmap(string uri)
+            {
+                using var stream = AssetLoader.Open(new Uri(uri));
+                return new(stream);
+            }
 
             static Path Icon(string data) => new() { Data = Geometry.Parse(data), Stretch = Stretch.Uniform };
 
@@ -859,7 +863,10 @@ namespace ConfiguratorPG411
             Grid.SetColumnSpan(footerBackground, 6);
             footer.Children.Add(footerBackground);
 
-            footer.Children.Add(Separator());
+            // The footer's thin strip is its first row.
+            Line footerSeparator = Separator();
+            Grid.SetRow(footerSeparator, 0);
+            footer.Children.Add(footerSeparator);
 
             TxText = Named(new Label { Content = "Tx: 0", VerticalAlignment = VerticalAlignment.Center }, "TxText");
             Grid.SetRow(TxText, 1);

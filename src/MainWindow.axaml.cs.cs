@@ -93,46 +93,67 @@ namespace ConfiguratorPG411
                         pg.porogs[2] = "-" + tbPorog3.Text.Replace(".", ",");
                     else
                         pg.porogs[2] = tbPorog3.Text.Replace(".", ",");
-                    // These conversions and the others in this block have no try, so a non-numeric
-                    // ADC, days, period or password field throws out of fo.
-                    pg.acp[0] = Convert.ToInt16(tbADC0.Text);
-                    pg.acp[1] = Convert.ToInt16(tbADCD.Text);
-                    if (!pg.WriteConfiguration())
-                        message += "\nконфигурацию";
-                    Thread.Sleep(sleep);
+                    // A value that is not a number in this block or in the ones below is reported
+                    // as an invalid value, as the serial number is, and the other groups are still
+                    // written.
+                    try
+                    {
+                        pg.acp[0] = Convert.ToInt16(tbADC0.Text);
+                        pg.acp[1] = Convert.ToInt16(tbADCD.Text);
+                        if (!pg.WriteConfiguration())
+                            message += "\nконфигурацию";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nконфигурацию (неверное значение)"; }
                 }
                 if (write[2])
                 {
                     write[2] = false;
-                    pg.day_pover = Convert.ToUInt16(DayCalibTxt.Text);
-                    if (!pg.WriteDayPover())
-                        message += "\nдней до корректировки";
-                    Thread.Sleep(sleep);
+                    try
+                    {
+                        pg.day_pover = Convert.ToUInt16(DayCalibTxt.Text);
+                        if (!pg.WriteDayPover())
+                            message += "\nдней до корректировки";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nдней до корректировки (неверное значение)"; }
                 }
                 if (write[3])
                 {
                     write[3] = false;
-                    pg.period_archive = Convert.ToUInt16(PeriodTxt.Text);
-                    if (!pg.WritePeriodArchive())
-                        message += "\nпериодичность записи в архив";
-                    Thread.Sleep(sleep);
+                    try
+                    {
+                        pg.period_archive = Convert.ToUInt16(PeriodTxt.Text);
+                        if (!pg.WritePeriodArchive())
+                            message += "\nпериодичность записи в архив";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nпериодичность записи в архив (неверное значение)"; }
                 }
                 if (write[4])
                 {
                     write[4] = false;
-                    pg.hysteresis = HystTxt.Text;
-                    if (!pg.WriteHysteresis())
-                        message += "\nгистерезис";
-                    Thread.Sleep(sleep);
+                    try
+                    {
+                        pg.hysteresis = HystTxt.Text;
+                        if (!pg.WriteHysteresis())
+                            message += "\nгистерезис";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nгистерезис (неверное значение)"; }
                 }
                 if (write[5])
                 {
                     write[5] = false;
-                    pg.password = Convert.ToUInt16(PasswordTxt.Text);
+                    try
+                    {
+                        pg.password = Convert.ToUInt16(PasswordTxt.Text);
 
-                    if (!pg.WritePassword())
-                        message += "\nпароль корректировки";
-                    Thread.Sleep(sleep);
+                        if (!pg.WritePassword())
+                            message += "\nпароль корректировки";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nпароль корректировки (неверное значение)"; }
                 }
                 if (write[6])
                 {
@@ -154,10 +175,14 @@ namespace ConfiguratorPG411
                 if (write[8])
                 {
                     write[8] = false;
-                    pg.fullEmkostAKB = emkostTb.Text;
-                    if (!pg.WriteEmkost())
-                        message += "\nполная емкость батарейки";
-                    Thread.Sleep(sleep);
+                    try
+                    {
+                        pg.fullEmkostAKB = emkostTb.Text;
+                        if (!pg.WriteEmkost())
+                            message += "\nполная емкость батарейки";
+                        Thread.Sleep(sleep);
+                    }
+                    catch { message += "\nполная емкость батарейки (неверное значение)"; }
                 }
                 pg.ExitService();
             }
@@ -188,13 +213,13 @@ namespace ConfiguratorPG411
 
         private bool fr()
         {
-            return !string.IsNullOrEmpty(cbPort.SelectionBoxItem.ToString());
+            return !string.IsNullOrEmpty(cbPort.SelectionBoxItem?.ToString());
         }
 
         private string fs()
         {
             // Also stores the selected port on pg as a side effect and returns the same name.
-            return pg.portName = cbPort.SelectionBoxItem.ToString();
+            return pg.portName = cbPort.SelectionBoxItem?.ToString();
         }
 
         private void ft()

@@ -132,16 +132,16 @@ namespace ConfiguratorPG411
                 Grid.SetColumnSpan(tempGrid, 4);
             }
             timer.Tick += Timer_Tick;
+            timer.Interval = TimeSpan.FromSeconds(1);
         }
 
         public DispatcherTimer timer = new DispatcherTimer();
         /// <summary>
-        /// Each tick hides both status labels and stops the timer, so a single Start shows them
-        /// once.
+        /// The tick, a second after Start, hides both status labels and stops the timer, so a
+        /// single Start shows them for a second without holding up the window.
         /// </summary>
         private void Timer_Tick(object sender, EventArgs e)
         {
-            Thread.Sleep(1000);
             statusLinearLbl.IsVisible = false;
             statusTempLbl.IsVisible = false;
             timer.Stop();
@@ -477,6 +477,8 @@ namespace ConfiguratorPG411
             }
             catch
             {
+                // The numbers are read after entering service mode, so it is left here too.
+                main.pg.ExitService();
                 await MessageBoxManager.GetMessageBoxStandard("", "Вы ввели не число", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None).ShowWindowDialogAsync(this);
             }
         }

@@ -25,6 +25,7 @@ namespace ConfiguratorPG411.HW
         public DateTime dateTime = DateTime.Now;
         public string formula = "CO";
         public string ed_izm = "ppm";
+        public byte discret = 1;
         public short[] acp = { 1000, 4000, 1100 };
         public string[] porogs = { "20", "50", "100" };
         public string conc_calib = "100";

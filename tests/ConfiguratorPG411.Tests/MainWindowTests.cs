@@ -107,6 +107,21 @@ public class MainWindowTests
         }
     }
 
+    /// <summary>Typed text, also several characters at once, keeps to each field's characters.</summary>
+    [AvaloniaFact]
+    public void FieldsTakeOnlyTheirCharacters()
+    {
+        var window = Ui.OpenMain();
+        foreach (var (field, text, kept) in new (SmartTextBox, string, string)[] {
+            (window.tbZavNum, "ER12", "ER12"), (window.tbZavNum, "1x", ""), (window.tbDiapRW, "1,5", "1,5"), (window.tbDiapRW, "1x", "") })
+        {
+            (field.IsReadOnly, field.Text) = (false, "");
+            field.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = text });
+            Assert.Equal(kept, field.Text);
+        }
+        window.Close();
+    }
+
     [AvaloniaFact]
     public void MinimiseAndDragByTheHeader()
     {

@@ -58,10 +58,12 @@ public sealed class ServiceTests : IDisposable
         // A group that cannot be written is reported; the others are still written.
         w.tbZavNum.Text = "ER";
         w.DayCalibTxt.Text = "91";
+        w.PeriodTxt.Text = "";
+        w.HystTxt.Text = "5";
         Ui.Click(w.btnRecConfig);
-        Ui.Press(Ui.Box(w, "Не удалось записать:\nзаводской номер (неверное значение)"), "Ok");
+        Ui.Press(Ui.Box(w, "Не удалось записать:\nзаводской номер (неверное значение)\nпериодичность записи в архив (неверное значение)"), "Ok");
         Idle(s);
-        Assert.Equal((54321, 91), (d[1] << 16 | d[2], (int)d[0x24]));
+        Assert.Equal((54321, 91, 5), (d[1] << 16 | d[2], (int)d[0x24], (int)d[0x2F]));
         Assert.False(d.ServiceMode);
     }
 

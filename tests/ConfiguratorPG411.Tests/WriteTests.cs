@@ -59,15 +59,41 @@ public class WriteTests
             Ui.Click(w.btnRecConfig);
             Ui.Press(Ui.Box(w, message), "Ok");
             Ui.WaitFor(() => w.action == "ReadInput", "polling");
-            w.tbPorog1.Text = "20"; w.tbPorog2.Text = "50"; w.tbPorog3.Text = "100"; w.tbConcCal.Text = "100";
+            w.tbPorog1.Text = "20"; w.tbPorog2.Text = "50"; w.tbPorog3.Text = "100"; w.tbConcCal.Text = "100"; w.tbDiapRW.Text = "200";
         }
         Expect(() => w.tbPorog2.Text = "", "Заполните все поля параметров прибора");
+        Expect(() => w.tbDiapRW.Text = "-", "Заполните все поля параметров прибора");
         Expect(() => w.tbPorog1.Text = "2", "Мертвая зона должна быть не больше порога");
         Expect(() => w.tbPorog1.Text = "60", "Порог 2 должен быть больше порога 1");
         Expect(() => w.tbPorog3.Text = "40", "Порог 3 должен быть больше порога 2");
-        Expect(() => w.tbConcCal.Text = "160", "Концентрация газа при корректировке не подходит");
+
+        // The write waits for its message to be answered, so the value it is about stays.
+        w.tbConcCal.Text = "160";
+        Ui.Click(w.btnRecConfig);
+        var box = Ui.Box(w, "Концентрация газа при корректировке не подходит");
+        Ui.Pump(600);
+        Assert.Equal("160", w.tbConcCal.Text);
+        Ui.Press(box, "Ok");
+        Ui.WaitFor(() => w.action == "ReadInput", "polling");
         Assert.Equal(20, s.Device[0x13]);
         Assert.Equal(100, s.Device[0x0B]);
+    }
+
+    /// <summary>
+    /// The stand-in keeps the register map of its own firmware (4.19), where 0x28 is read-only,
+    /// while the program takes that of 3.07, whose archive period is 0x28: the period is refused.
+    /// </summary>
+    [AvaloniaFact]
+    public void RefusedArchivePeriodIsReportedAndServiceModeLeft()
+    {
+        using var s = new Session(connect: false);
+        s.Device[0x05] = 0x0307;
+        s.Connect();
+        s.Window.PeriodTxt.Text = "30";
+        Ui.Click(s.Window.btnRecConfig);
+        Ui.Press(Ui.Box(s.Window, "Не удалось записать периодичность записи в архив"), "Ok");
+        WaitIdle(s);
+        Assert.False(s.Device.ServiceMode);
     }
 
     [AvaloniaFact]
@@ -256,7 +282,7 @@ public class WriteTests
         var calib = w.OwnedWindows.OfType<CalibDiap>().Single();
         WaitIdle(s);
         calib.calibTxt.Focus();
-        foreach (string key in new[] { "5", "x", "0" })
+        foreach (string key in new[] { "5", "x", "0", "1x" })
             calib.KeyTextInput(key);
         Assert.Equal("50", calib.calibTxt.Text);
 

@@ -102,6 +102,9 @@ namespace ConfiguratorPG411.UI.Windows
                             // reverse of the parse above.
                             if (main.pg.WriteCalib(calibTxt.Text.Replace('.', ','), false))
                             {
+                                // As after the flagged write, service mode is left on success.
+                                System.Threading.Thread.Sleep(MainWindow.sleep);
+                                main.pg.ExitService();
                                 await MessageBoxManager.GetMessageBoxStandard("", "Корректировка выполнена успешно!",
                                 ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                             }
@@ -177,7 +180,6 @@ namespace ConfiguratorPG411.UI.Windows
 
         private void TextBox_TextInput(object sender, TextInputEventArgs e)
         {
-            char ch = Convert.ToChar(e.Text);
             int l = calibTxt.Text.Length;
             if (calibTxt.Text.Contains(","))
             {
@@ -185,10 +187,14 @@ namespace ConfiguratorPG411.UI.Windows
                 // five digits are entered, any further key is refused, e.g. "1234,5".
                 l = calibTxt.Text.Split(',')[0].Length + calibTxt.Text.Split(',')[1].Length;
             }
-            // Only digits, backspace, one comma and minus pass; a second comma is rejected.
-            if (!(ch >= '0' && ch <= '9' || ch == 8 || ch == ',' || ch == '-') || calibTxt.Text.Contains(",") && e.Text == "," || l > 4)
+            // Only digits, backspace, one comma and minus pass; a second comma is rejected. Input
+            // of several characters at once, as an IME may send, is refused if any of them is.
+            foreach (char ch in e.Text ?? "")
             {
-                e.Handled = true;
+                if (!(ch >= '0' && ch <= '9' || ch == 8 || ch == ',' || ch == '-') || calibTxt.Text.Contains(",") && e.Text == "," || l > 4)
+                {
+                    e.Handled = true;
+                }
             }
         }
     }
