@@ -59,10 +59,10 @@ public class WriteTests
             Ui.Click(w.btnRecConfig);
             Ui.Press(Ui.Box(w, message), "Ok");
             Ui.WaitFor(() => w.action == "ReadInput", "polling");
-            w.tbPorog1.Text = "20"; w.tbPorog2.Text = "50"; w.tbPorog3.Text = "100"; w.tbConcCal.Text = "100"; w.tbDiapRW.Text = "200";
+            w.tbPorog1.Text = "20"; w.tbPorog2.Text = "50"; w.tbPorog3.Text = "100"; w.tbConcCal.Text = "100";
         }
         Expect(() => w.tbPorog2.Text = "", "Заполните все поля параметров прибора");
-        Expect(() => w.tbDiapRW.Text = "-", "Заполните все поля параметров прибора");
+        Expect(() => w.tbConcCal.Text = "-", "Заполните все поля параметров прибора");
         Expect(() => w.tbPorog1.Text = "2", "Мертвая зона должна быть не больше порога");
         Expect(() => w.tbPorog1.Text = "60", "Порог 2 должен быть больше порога 1");
         Expect(() => w.tbPorog3.Text = "40", "Порог 3 должен быть больше порога 2");
