@@ -91,8 +91,8 @@ public partial class MainWindow : Window
                     case "WriteParams":
                         // The configuration is re-read only after a successful write, so the
                         // screen shows what the device accepted. On failure only the reading label
-                        // is hidden, and action is left as WriteParams, so the write is retried on
-                        // the next pass.
+                        // is hidden; WriteParams has set action to ReadAll, so the next pass reads
+                        // the device's values back and clears the write flags.
                         if (WriteParams())
                         {
                             Thread.Sleep(sleep);

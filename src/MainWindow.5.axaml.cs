@@ -687,6 +687,8 @@ namespace ConfiguratorPG411
                 #endregion
                 SetDefaultConfiguration();
                 SetDefaultDeviceInfo();
+                // MainWindow's own Hide: it disables the controls that talk to the device, the
+                // window stays shown.
                 this.Hide();
             }
         }

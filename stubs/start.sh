@@ -19,7 +19,7 @@ if [ "${PG411_NAMESPACE:-}" != 1 ]; then
     [ "$(id -u)" = 0 ] || { echo "start.sh must run as root (mount namespace, /dev link, port 443)" >&2; exit 1; }
     # The file dialogs (open/save configuration, archive, firmware) are GTK 3's on Linux.
     if ! ldconfig -p | grep -q libgtk-3.so.0; then
-        apt-get install -y libgtk-3-0
+        apt-get update && apt-get install -y libgtk-3-0
     fi
     dotnet build "$root/ConfiguratorPG411.sln" -v q -nologo
     exec env PG411_NAMESPACE=1 unshare -m --propagation private "$0" "$@"

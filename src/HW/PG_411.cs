@@ -1227,11 +1227,11 @@ namespace ConfiguratorPG411.HW
         {
             // This is the reverse of ConvertReadFormula: a pair of characters goes into one
             // register with the first character in the low byte. Example: "O2" gives DB16 =
-            // {"4F","32","0",...} and writeFormula[0] = 0x324F. A string longer than six ASCII
-            // bytes overflows DB16 and throws.
+            // {"4F","32","0",...} and writeFormula[0] = 0x324F. The three registers hold six
+            // ASCII bytes, so a longer string is cut to its first six.
             byte[] tempStr = Encoding.ASCII.GetBytes(str);
             string[] DB16 = { "0", "0", "0", "0", "0", "0" };
-            for (int i = 0; i < tempStr.Length; i++)
+            for (int i = 0; i < tempStr.Length && i < DB16.Length; i++)
                 DB16[i] = tempStr[i].ToString("X");
             // For a byte below 0x10, "X" gives a single hex digit, so this concatenation shifts
             // the pair. For example, 0x05 and 0x4F give "4F5" = 0x4F5 rather than 0x4F05. Bytes in
