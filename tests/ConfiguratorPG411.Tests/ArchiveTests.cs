@@ -212,15 +212,29 @@ public class ArchiveTests
     }
 
     /// <summary>
-    /// The file dialogs cannot be driven headlessly: the headless one answers as a cancelled dialog,
-    /// which must leave the records. Saving and loading a file were tried live.
+    /// Saving twice to the same file leaves one header and loads back; a cancelled load leaves the
+    /// records.
     /// </summary>
     [AvaloniaFact]
-    public void CancelledLoadKeepsRecordsAndClearButtonsClear()
+    public void SaveOverwritesCancelledLoadKeepsRecordsAndClearButtonsClear()
     {
         using var t = new ArchiveSession();
         var a = t.A;
         t.Read(a.GetArchiveButton);
+        string csv = Path.Combine(TestApp.Home, "archive.csv");
+        foreach (var _ in new[] { 1, 2 })
+        {
+            Dialogs.Answers.Enqueue(csv);
+            Ui.Click(a.SaveExcelBtn);
+            Ui.WaitFor(() => Dialogs.Answers.Count == 0 && File.Exists(csv), "the save");
+            Ui.Pump(300);
+        }
+        Assert.Equal(301, File.ReadAllLines(csv).Length);
+        Dialogs.Answers.Enqueue(csv);
+        Ui.Click(a.ReadFromExcel);
+        Ui.Pump(500);
+        Assert.Equal(300, t.Rows.Count);
+        Dialogs.Answers.Enqueue(null);
         Ui.Click(a.ReadFromExcel);
         Ui.Pump(500);
         Assert.Equal(300, t.Rows.Count);
