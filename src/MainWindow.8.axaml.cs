@@ -99,10 +99,10 @@ public partial class MainWindow : Window
                             }
                         });
 
-                        // && binds tighter than ||, so the second operand holds on its own
-                        // whenever service mode is off and there are exactly three commands.
                         Dispatcher.UIThread.Invoke(() =>
                         {
+                            // && binds tighter than ||, so the second operand holds on its own
+                            // whenever service mode is off and there are exactly three commands.
                             if ((pg.newSoft >= 5 && settings.service) && cbCommand.Items.Count() == 6 || (!settings.service && cbCommand.Items.Count() == 3))
                             {
                                 if (pg.newSoft >= 5)
