@@ -1195,8 +1195,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool ReadPassword()
         {
-            // 0x49 is the same register as RegAddr_Password.
-            if (Modbus.SendFc3(modbus_address, 0x03, 0x49, 1, ref response))
+            if (Modbus.SendFc3(modbus_address, 0x03, RegAddr_Password, 1, ref response))
             {
                 //Парсим данные в нужные форматы и записываем в поля структуры
                 password = (ushort)response[0];
@@ -1398,7 +1397,7 @@ namespace ConfiguratorPG411.HW
         {
             // Convert.ToInt16 throws if the text is not an integer or is outside the short range.
             response[0] = Convert.ToInt16(fullEmkostAKB);
-            if (Modbus.SendFc6(modbus_address, 0x2A, response[0]))
+            if (Modbus.SendFc6(modbus_address, RegAddr_EmkostAKB, response[0]))
             {
                 return true;
             }
@@ -1412,7 +1411,7 @@ namespace ConfiguratorPG411.HW
         public bool WriteHysteresis()
         {
             response[0] = ConvertWriteWithDiscret(hysteresis, discret);
-            if (Modbus.SendFc6(modbus_address, 0x2F, response[0]))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Hysteresis, response[0]))
             {
                 return true;
             }
@@ -1426,7 +1425,7 @@ namespace ConfiguratorPG411.HW
         public bool WritePassword()
         {
             response[0] = (short)password;
-            if (Modbus.SendFc6(modbus_address, 0x49, response[0]))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Password, response[0]))
             {
                 return true;
             }
@@ -1440,7 +1439,7 @@ namespace ConfiguratorPG411.HW
         public bool WriteDayPover()
         {
             response[0] = (short)day_pover;
-            if (Modbus.SendFc6(modbus_address, 0x24, response[0]))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Day_Pover, response[0]))
             {
                 return true;
             }
@@ -1457,7 +1456,7 @@ namespace ConfiguratorPG411.HW
 
             // tempetatures is already short, so the cast changes nothing. The eight values go to
             // RegAddr_Temp1..Temp8.
-            if (Modbus.SendFc16(modbus_address, 0x32, 0x8, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_Temp1, 0x8, response))
             {
                 for (int i = 0; i < 8; i++)
                     response[i] = (short)coef[i];
@@ -1465,7 +1464,7 @@ namespace ConfiguratorPG411.HW
                 // 0x3C), so they are written in two requests, and the second is sent only if the
                 // first succeeds.
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc16(modbus_address, 0x3C, 0x8, response))
+                if (Modbus.SendFc16(modbus_address, RegAddr_Coef1, 0x8, response))
                     return true;
             }
             return false;
@@ -1477,7 +1476,7 @@ namespace ConfiguratorPG411.HW
                 response[i] = (short)linear[i];
                 response[i+8] = (short)coefLinear[i];
             }
-            if (Modbus.SendFc16(modbus_address, 0x57, 0x10, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_Conc1, 0x10, response))
             {
                 return true;
             }
@@ -1490,7 +1489,7 @@ namespace ConfiguratorPG411.HW
         public bool WriteDeviceNumber()
         {
             ConvertWriteDeviceNumber().CopyTo(response, 0);
-            if (Modbus.SendFc16(modbus_address, 0x0001, 0x0002, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_SN_HI, 0x0002, response))
             {
                 return true;
             }
@@ -1619,7 +1618,7 @@ namespace ConfiguratorPG411.HW
             response[0] = ConvertWriteWithDiscret(porogs[0], discret);
             response[1] = ConvertWriteWithDiscret(porogs[1], discret);
             response[2] = ConvertWriteWithDiscret(porogs[2], discret);
-            if (Modbus.SendFc16(modbus_address, 0x0013, 0x0003, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_porog1, 0x0003, response))
             {
                 return true;
             }
@@ -1633,7 +1632,7 @@ namespace ConfiguratorPG411.HW
         public bool WritePorog1()
         {
             response[0] = ConvertWriteWithDiscret(porogs[0], discret);
-            if (Modbus.SendFc16(modbus_address, 0x0013, 0x0001, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_porog1, 0x0001, response))
             {
                 return true;
             }
@@ -1647,7 +1646,7 @@ namespace ConfiguratorPG411.HW
         public bool WritePorog2()
         {
             response[0] = ConvertWriteWithDiscret(porogs[1], discret);
-            if (Modbus.SendFc16(modbus_address, 0x0014, 0x0001, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_porog2, 0x0001, response))
             {
                 return true;
             }
@@ -1661,7 +1660,7 @@ namespace ConfiguratorPG411.HW
         public bool WritePorog3()
         {
             response[0] = ConvertWriteWithDiscret(porogs[2], discret);
-            if (Modbus.SendFc16(modbus_address, 0x0015, 0x0001, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_porog3, 0x0001, response))
             {
                 return true;
             }
@@ -1697,7 +1696,7 @@ namespace ConfiguratorPG411.HW
             // Seven registers from 0x0F: configuration word, molar mass, range, dead zone and
             // three thresholds. The configuration word does not change discret, so the values are
             // scaled with the current discret.
-            if (Modbus.SendFc16(modbus_address, 0x000F, 0x0007, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_EdIzm_Discret, 0x0007, response))
             {
                 return true;
             }
@@ -1735,7 +1734,7 @@ namespace ConfiguratorPG411.HW
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
                 ConvertWriteDate().CopyTo(response, 0);
-                if (Modbus.SendFc16(modbus_address, 0x001C, 0x0002, response))
+                if (Modbus.SendFc16(modbus_address, RegAddr_Date_HI, 0x0002, response))
                 {
                     System.Threading.Thread.Sleep(MainWindow.sleep);
                     if (SaveDT())
@@ -1757,7 +1756,7 @@ namespace ConfiguratorPG411.HW
         {
             // Writes modbus_address to register 0x06 through address 255, which the device answers
             // whatever its own address, so modbus_address is the new address to use.
-            if (Modbus.SendFc6(255, 0x0006, modbus_address))
+            if (Modbus.SendFc6(255, RegAddr_MB, modbus_address))
             {
                 return true;
             }
@@ -1770,7 +1769,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool WriteCoef()
         {
-            if (Modbus.SendFc6(modbus_address, 0x001A, (short)coef_temp))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Coef_Corr_Temp, (short)coef_temp))
             {
                 return true;
             }
@@ -1783,7 +1782,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool WriteDeadZone()
         {
-            if (Modbus.SendFc6(modbus_address, 0x0012, ConvertWriteWithDiscret(dead_zone, discret)))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Dead_Zone, ConvertWriteWithDiscret(dead_zone, discret)))
             {
                 return true;
             }
@@ -1800,7 +1799,7 @@ namespace ConfiguratorPG411.HW
             response[0] = Convert.ToInt16(writeFormula[0]);
             response[1] = Convert.ToInt16(writeFormula[1]);
             response[2] = Convert.ToInt16(writeFormula[2]);
-            if (Modbus.SendFc16(modbus_address, 0x000C, 0x0003, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_Formula, 0x0003, response))
                 return true;
             return false;
         }
@@ -1814,7 +1813,7 @@ namespace ConfiguratorPG411.HW
             //Передаем в строичном формате, ибо АЦПТы сразу по Modbus передаются и считываются в десятичном формате
             response[0] = acp[0];
             response[1] = acp[1];
-            if (Modbus.SendFc16(modbus_address, 0x0016, 0x0002, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_ACP_0, 0x0002, response))
                 return true;
             return false;
 
@@ -1827,7 +1826,7 @@ namespace ConfiguratorPG411.HW
         {
             //Передаем в строичном формате, ибо АЦПТы сразу по Modbus передаются и считываются в десятичном формате
             response[0] = acp[0];
-            if (Modbus.SendFc16(modbus_address, 0x0016, 0x0001, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_ACP_0, 0x0001, response))
                 return true;
             return false;
 
@@ -1840,7 +1839,7 @@ namespace ConfiguratorPG411.HW
         {
             //Передаем в строичном формате, ибо АЦПТы сразу по Modbus передаются и считываются в десятичном формате
             response[0] = acp[1];
-            if (Modbus.SendFc16(modbus_address, 0x0017, 0x0001, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_ACP_D, 0x0001, response))
                 return true;
             return false;
 
@@ -1869,7 +1868,7 @@ namespace ConfiguratorPG411.HW
             response[10] = ConvertWriteWithDiscret(porogs[2], discret);
             response[11] = acp[0];
             response[12] = acp[1];
-            if (Modbus.SendFc16(modbus_address, 0x000B, 0x000D, response))
+            if (Modbus.SendFc16(modbus_address, RegAddr_Conc_Calib, 0x000D, response))
             {
                 return true;
             }
