@@ -1884,7 +1884,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, 0x5111))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, 0x5111))
                 {
                     return true;
                 }
@@ -1904,7 +1904,7 @@ namespace ConfiguratorPG411.HW
                 if (!isOne)
                 {
                     System.Threading.Thread.Sleep(MainWindow.sleep);
-                    if (Modbus.SendFc6(modbus_address, 0x07, 20735))
+                    if (Modbus.SendFc6(modbus_address, RegAddr_Status, 20735))
                     {
                         return true;
                     }
@@ -1912,7 +1912,7 @@ namespace ConfiguratorPG411.HW
                 else
                 {
                     System.Threading.Thread.Sleep(MainWindow.sleep);
-                    if (Modbus.SendFc6(modbus_address, 0x07, 20480))
+                    if (Modbus.SendFc6(modbus_address, RegAddr_Status, 20480))
                     {
                         return true;
                     }
@@ -1931,7 +1931,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (!Modbus.SendFc6(modbus_address, 0x07, -17796))
+                if (!Modbus.SendFc6(modbus_address, RegAddr_Status, -17796))
                 {
                     return false;
                 }
@@ -1950,7 +1950,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         private bool SaveDT()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, -9602))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, -9602))
             {
                 return true;
             }
@@ -1966,7 +1966,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (!Modbus.SendFc6(modbus_address, 0x07, -22185))
+                if (!Modbus.SendFc6(modbus_address, RegAddr_Status, -22185))
                 {
                     return false;
                 }
@@ -1985,7 +1985,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Archive()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 8995))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 8995))
             {
                 return true;
             }
@@ -1998,7 +1998,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Reset()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 21076))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 21076))
             {
                 return true;
             }
@@ -2011,7 +2011,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Service()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 21325))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 21325))
             {
                 return true;
             }
@@ -2025,7 +2025,7 @@ namespace ConfiguratorPG411.HW
         public bool ExitService()
         {
             // Writing 0 to register 0x07 leaves service mode.
-            return Modbus.SendFc6(modbus_address, 0x07, 0x0000);
+            return Modbus.SendFc6(modbus_address, RegAddr_Status, 0x0000);
         }
 
         /// <summary>
@@ -2034,7 +2034,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Boot()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, -20473))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, -20473))
             {
                 return true;
             }
@@ -2043,7 +2043,7 @@ namespace ConfiguratorPG411.HW
 
         public bool MotoCL()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 23117))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 23117))
             {
                 return true;
             }
@@ -2053,7 +2053,7 @@ namespace ConfiguratorPG411.HW
 
         public bool IrOff()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 4351))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 4351))
             {
                 return true;
             }
@@ -2065,7 +2065,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Mute()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 16510))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 16510))
             {
                 return true;
             }
@@ -2077,7 +2077,7 @@ namespace ConfiguratorPG411.HW
         /// <returns></returns>
         public bool Sound()
         {
-            if (Modbus.SendFc6(modbus_address, 0x07, 20557))
+            if (Modbus.SendFc6(modbus_address, RegAddr_Status, 20557))
             {
                 return true;
             }
@@ -2093,7 +2093,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, -8454))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, -8454))
                 {
                     return true;
                 }
@@ -2109,7 +2109,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, 23294))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, 23294))
                 {
                     return true;
                 }
@@ -2125,7 +2125,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, -20059))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, -20059))
 
                 {
                     return true;
@@ -2142,7 +2142,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, -20209))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, -20209))
                 {
                     return true;
                 }
@@ -2158,7 +2158,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, -24464))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, -24464))
                 {
                     return true;
                 }
@@ -2175,7 +2175,7 @@ namespace ConfiguratorPG411.HW
             if (Service())
             {
                 System.Threading.Thread.Sleep(MainWindow.sleep);
-                if (Modbus.SendFc6(modbus_address, 0x07, -21489))
+                if (Modbus.SendFc6(modbus_address, RegAddr_Status, -21489))
                     return true;
             }
             return false;
