@@ -440,7 +440,6 @@ namespace ConfiguratorPG411.HW
             // Both bit patterns 10 and 11 map to 100, and 00 and 11 for the unit both map to
             // "мг/м³". ConvertWriteEdIzmAndDiscret writes 11 for "мг/м³", so a write followed by a
             // read gives the same unit back.
-            byte[] tempArray = new byte[8];
             BitArray chetArray = new BitArray(BitConverter.GetBytes(resp));
             if ((chetArray[0] == false) && (chetArray[1] == false))
             {
@@ -668,7 +667,6 @@ namespace ConfiguratorPG411.HW
             // Each set bit i is mapped to status[i]. Entries for clear bits are not touched, so
             // statusList must hold at least 16 elements and must be cleared by the caller between
             // reads.
-            byte[] tempRx = new byte[2];
             if (resp != 0x00)
             {
                 BitArray bitStatusFlag = new BitArray(BitConverter.GetBytes(resp));
@@ -691,7 +689,6 @@ namespace ConfiguratorPG411.HW
         {
             // Same bit-to-text mapping as status. When no error bits are set, only index 0 is
             // filled, with "Отсутствует".
-            byte[] tempRx = new byte[8];
             if (resp != 0x00)
             {
                 BitArray bitErrorFlag = new BitArray(BitConverter.GetBytes(resp));
@@ -1265,9 +1262,8 @@ namespace ConfiguratorPG411.HW
             // Splits device_number into words in the order ConvertUINT32 expects: tempInt[0] holds
             // the high word and tempInt[1] the low word. On a little-endian platform, offset 2 of
             // the bytes is the high half.
-            byte[] tempRx = new byte[2];
             short[] tempInt = new short[2];
-            tempRx = BitConverter.GetBytes(device_number);
+            byte[] tempRx = BitConverter.GetBytes(device_number);
             tempInt[1] = BitConverter.ToInt16(tempRx, 0);
             tempInt[0] = BitConverter.ToInt16(tempRx, 2);
             return tempInt;
@@ -1284,7 +1280,6 @@ namespace ConfiguratorPG411.HW
             // leaves its bits at zero. On read-back, unit bits 00 come back as "мг/м³".
             short temp = 0;
             BitArray chetArray = new BitArray(16);
-            byte[] tempArray = new byte[2];
             chetArray[2] = false;
             chetArray[3] = false;
             chetArray[6] = false;
@@ -1331,10 +1326,9 @@ namespace ConfiguratorPG411.HW
         private short[] ConvertWriteDate()
         {
             short[] tempRx = new short[2];
-            byte[] tempArray = new byte[4];
             // Gives seconds since 1970-01-01 with dateTime taken as-is and no time zone
             // conversion. ReadDate reverses this. The result is split with the high word first.
-            tempArray = BitConverter.GetBytes((uint)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+            byte[] tempArray = BitConverter.GetBytes((uint)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
 
             tempRx[1] = BitConverter.ToInt16(tempArray, 0);
             tempRx[0] = BitConverter.ToInt16(tempArray, 2);
