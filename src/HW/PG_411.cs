@@ -620,7 +620,7 @@ namespace ConfiguratorPG411.HW
             {
                 for (int i = 0; i < 8; i++)
                 {
-                    linear[i] = (ushort)response[i + 0];
+                    linear[i] = (ushort)response[i];
                     coefLinear[i] = (ushort)response[i + 8];
                 }
                 return true;
@@ -1446,10 +1446,9 @@ namespace ConfiguratorPG411.HW
         public bool WriteCoefTemp()
         {
             for(int i=0;i<8;i++)
-                response[i] = (short)tempetatures[i];
+                response[i] = tempetatures[i];
 
-            // tempetatures is already short, so the cast changes nothing. The eight values go to
-            // RegAddr_Temp1..Temp8.
+            // The eight values go to RegAddr_Temp1..Temp8.
             if (Modbus.SendFc16(modbus_address, RegAddr_Temp1, 0x8, response))
             {
                 for (int i = 0; i < 8; i++)
