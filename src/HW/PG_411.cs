@@ -1888,13 +1888,13 @@ namespace ConfiguratorPG411.HW
         /// Вкл/выкл вибро
         /// </summary>
         /// <returns></returns>
-        public bool OnOffvibro(bool isOne)
+        public bool OnOffvibro(bool isOn)
         {
-            // Register 0x07 takes a separate command code for each vibration state: isOne selects
+            // Register 0x07 takes a separate command code for each vibration state: isOn selects
             // 20480, otherwise 20735.
             if (Service())
             {
-                if (!isOne)
+                if (!isOn)
                 {
                     System.Threading.Thread.Sleep(MainWindow.sleep);
                     if (Modbus.SendFc6(modbus_address, RegAddr_Status, 20735))
