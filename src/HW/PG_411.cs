@@ -905,7 +905,7 @@ namespace ConfiguratorPG411.HW
             {
                 // The device time is a 32-bit count of seconds from 1970-01-01. The high word
                 // comes first, and the time zone is not adjusted.
-                ulong seconds = Convert.ToUInt64(ConvertUINT32(response[0], response[1]));
+                ulong seconds = ConvertUINT32(response[0], response[1]);
                 dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(seconds);
                 return true;
             }
@@ -1097,7 +1097,7 @@ namespace ConfiguratorPG411.HW
                 temperature = response[24];
                 coef_temp = (ushort)response[25];
                 moto_hours = (ushort)response[26];
-                ulong seconds = Convert.ToUInt64(ConvertUINT32(response[27], response[28]));
+                ulong seconds = ConvertUINT32(response[27], response[28]);
                 dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(seconds);
                 day_pover = (ushort)response[35];
                 // The layout of 0x25–0x28 depends on the firmware. Newer firmware has the period
@@ -1170,7 +1170,7 @@ namespace ConfiguratorPG411.HW
                 concMg = ConvertReadWithDiscret(response[3], discret);
                 acp[2] = response[17];
                 temperature = response[18];
-                ulong seconds = Convert.ToUInt64(ConvertUINT32(response[21], response[22]));
+                ulong seconds = ConvertUINT32(response[21], response[22]);
                 dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(seconds);
                 if (newSoft > 0)
                 {
