@@ -123,13 +123,13 @@ namespace ConfiguratorPG411.UI.Windows
                                 // the device untouched.
                                 if (result == "Ознакомлен, продолжить")
                                 {
-                                    await cld();
+                                    await WriteCalibInServiceMode();
                                 }
                             }
                         }
                         else
                         {
-                            await cld();
+                            await WriteCalibInServiceMode();
                         }
                     }
                     else
@@ -160,7 +160,7 @@ namespace ConfiguratorPG411.UI.Windows
         /// dialog closed; on failure the device stays in service mode and the window stays open for
         /// another try.
         /// </summary>
-        async Task cld()
+        async Task WriteCalibInServiceMode()
         {
             if (main.pg.WriteCalib(calibTxt.Text.Replace('.', ','), true))
             {
