@@ -80,14 +80,14 @@ namespace ConfiguratorPG411
         /// Перед записью параметров выводится MessageBox для проверки выбранных параметров, а затем вызывается <see cref="CheckToImport"/>.
         private void Button_Click_1(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            Click1();
+            ConfirmAndImport();
         }
-        async Task Click1()
+        async Task ConfirmAndImport()
         {
-            var k = MessageBoxManager
+            var box = MessageBoxManager
                                     .GetMessageBoxStandard("Внимание", "Вы уверены, что хотите записать выбранные параметры?",
                                     ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen);
-            var result = await k.ShowWindowDialogAsync(this);
+            var result = await box.ShowWindowDialogAsync(this);
             if (result == ButtonResult.Yes)
             {
                 progressBar.Value = 0;
