@@ -71,7 +71,7 @@ namespace ConfiguratorPG411
         /// Список линеаризация
         /// </summary>
         public ObservableCollection<Linear> linears { get; set; } = new ObservableCollection<Linear>();
-        short fake;
+        short highConc;
         public Service()
         {
             InitializeComponent();
@@ -423,12 +423,12 @@ namespace ConfiguratorPG411
         public async Task ReadStelTwa()
         {
             short[] data = new short[4];
-            // Registers 32..35 are read without entering service mode. Register 33 is kept in fake
+            // Registers 32..35 are read without entering service mode. Register 33 is kept in highConc
             // so that a later write sends it back unchanged.
             if (HW.Modbus.SendFc3(255, 3, 32, 4, ref data))
             {
                 stelTimeTxt.Text = data[0].ToString();
-                fake = data[1];
+                highConc = data[1];
                 stelTxt.Text = data[2].ToString();
                 twaTxt.Text = data[3].ToString();
             }
@@ -454,7 +454,7 @@ namespace ConfiguratorPG411
                     data[0] = short.Parse(stelTimeTxt.Text);
                     // The second register is not editable here. It is sent back as the last value
                     // read, or 0 if nothing was read.
-                    data[1] = fake;
+                    data[1] = highConc;
                     data[2] = short.Parse(stelTxt.Text);
                     data[3] = short.Parse(twaTxt.Text);
                     if (HW.Modbus.SendFc16(255, 32, 4, data))
