@@ -556,9 +556,9 @@ namespace ConfiguratorPG411
         //----------------Считать номера----------------
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            Clieck();
+            RequestReadOnNumber();
         }
-        private async Task Clieck()
+        private async Task RequestReadOnNumber()
         {
             // A by-number read is allowed only when the end number does not exceed the record
             // count shown in the label. An end that does not parse reads as 0, so ReadOnNumber
