@@ -72,9 +72,6 @@ namespace ConfiguratorPG411
         {
             ArchiveRecord rec = new ArchiveRecord();
             string tempStr = "";
-            string tempStr2 = "";
-            string tempStr3 = "";
-            string tempStr4 = "";
             try
             {
                 // A zero at the marker position means an empty slot. A buffer whose first byte is
