@@ -127,7 +127,7 @@ namespace ConfiguratorPG411
                     tempStr += arr[offset - 3].ToString("X");
                     // The Date string format must stay parseable by DateTime.Parse, because
                     // MakeDateFilter parses it back.
-                    rec.Date = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(Convert.ToDouble(UInt32.Parse(tempStr, System.Globalization.NumberStyles.HexNumber))).ToString("dd.MM.yyyy   HH:mm:ss");
+                    rec.Date = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(UInt32.Parse(tempStr, System.Globalization.NumberStyles.HexNumber)).ToString("dd.MM.yyyy   HH:mm:ss");
                     // Status is two little-endian bytes at offset+8..offset+9.
                     offset += 2;
                     if (arr[offset-1].ToString("X").Length < 2)
