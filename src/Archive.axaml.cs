@@ -644,10 +644,10 @@ namespace ConfiguratorPG411
         private SerialPort serialPort = new SerialPort();
         private List<byte> command = new List<byte>();
         /// <summary>
-        /// Sends the bytes queued in command, then collects the reply into buffer. countByteRead is
+        /// Sends the bytes queued in command, then collects the reply into buffer. recordCount is
         /// the expected record count, not a byte count.
         /// </summary>
-        private void SendCommandArchive(uint countByteRead)
+        private void SendCommandArchive(uint recordCount)
         {
             int offset = 0;
             int toRead;
@@ -664,7 +664,7 @@ namespace ConfiguratorPG411
             serialPort.Write(commands, 0, commands.Length);
             // The buffer holds twice the expected reply of count*16 bytes plus 5. For example, 100
             // records give (1600+5)*2 = 3210 bytes.
-            buffer = new byte[((int)countByteRead * 16 + 5) * 2];
+            buffer = new byte[((int)recordCount * 16 + 5) * 2];
             Thread.Sleep(500);
             int zeroReadCount = 0;
             // Reading continues until no bytes arrive on three polls in a row. A silent device
