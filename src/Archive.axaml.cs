@@ -515,9 +515,8 @@ namespace ConfiguratorPG411
         //...............Фильтр дат...............
         private void MakeDateFilter(object sender, TextChangedEventArgs e)
         {
-            List<ArchiveRecord> tempData = new List<ArchiveRecord>();
+            List<ArchiveRecord> tempData;
             List<ArchiveRecord> baseData = recordsList.ToList();
-            List<ArchiveRecord> filteredData;
 
             // Either bound may be missing; only a field that parses is applied.
             if (DateTime.TryParse(dateFromFilter.Text, out var dateFrom))
@@ -541,8 +540,7 @@ namespace ConfiguratorPG411
             {
                 tempData = baseData;
             }
-            filteredData = tempData;
-            dGrid.ItemsSource = filteredData;
+            dGrid.ItemsSource = tempData;
         }
         //++++++++++++++++++Обработка кнопок++++++++++++++++++
         //---------------Считать всё---------------
