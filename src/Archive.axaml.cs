@@ -479,7 +479,6 @@ namespace ConfiguratorPG411
                     List<string> saveExcel = new List<string>(); saveExcel.Add(headStr);
                     for (int i = 0; i < recordsList.Count; i++)
                     {
-                        headStr = "";
                         headStr = recordsList[i].ID.ToString();
                         headStr += ";" + recordsList[i].Date;
                         headStr += ";" + recordsList[i].Status.ToString();
