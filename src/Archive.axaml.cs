@@ -170,7 +170,7 @@ namespace ConfiguratorPG411
                 return false;
             }
         }
-        private void printText(string val)
+        private void AppendToJournal(string val)
         {
             Dispatcher.UIThread.Invoke(() => { return mainRich.Items.Add(val); });
         }
@@ -252,7 +252,7 @@ namespace ConfiguratorPG411
             // The read and decode run on this worker, as in ReadAll; only the controls are set
             // through the UI thread, so the window repaints meanwhile.
             // As in ReadAll, -1 discounts the failed parse at the end of the buffer.
-            int errorCount = -1; printText("Чтение непрочитанных записей");
+            int errorCount = -1; AppendToJournal("Чтение непрочитанных записей");
             if (main.demoMode == false)
             {
                 ReadArchiveUnread();
@@ -273,19 +273,19 @@ namespace ConfiguratorPG411
                 }
                 if (errorCount > 0)
                 {
-                    printText("Не удалось расшифровать " + errorCount.ToString() + " записей");
+                    AppendToJournal("Не удалось расшифровать " + errorCount.ToString() + " записей");
                 }
                 Dispatcher.UIThread.Invoke(() => { RefreshGrid(); });
             }
             else Thread.Sleep(500);
-            Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; }); printText("Чтение завершено");
+            Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; }); AppendToJournal("Чтение завершено");
         }
         private void ReadOnNumber()
         {
             if (Dispatcher.UIThread.Invoke(() => { return uint.TryParse(cntStart.Text, out uint start) && uint.TryParse(cntEnd.Text, out uint end) && start <= end; }))
             {
                 Dispatcher.UIThread.Invoke(() => { recordsList.Clear(); });
-                printText("Чтение по номеру");
+                AppendToJournal("Чтение по номеру");
 
                 uint[] numbers = new uint[2];
                 Dispatcher.UIThread.Invoke(() =>
@@ -308,7 +308,7 @@ namespace ConfiguratorPG411
                 }
                 else
                 {
-                    printText($"Чтение с {numbers[0]} по {numbers[1]}");
+                    AppendToJournal($"Чтение с {numbers[0]} по {numbers[1]}");
                     if (main.demoMode == false)
                     {
                         ReadArchiveZapis(numbers);
@@ -325,7 +325,7 @@ namespace ConfiguratorPG411
                         Dispatcher.UIThread.Invoke(() => { RefreshGrid(); });
                     }
                     else Thread.Sleep(500);
-                    printText("Чтение завершено");
+                    AppendToJournal("Чтение завершено");
                 }
             }
             else
@@ -341,7 +341,7 @@ namespace ConfiguratorPG411
         {
             // errorCount starts at -1 to offset one failed parse. That failure happens when the
             // marker scan runs to the end of the buffer, where ParseRec throws on the index.
-            int errorCount = -1; printText("Чтение всего архива");
+            int errorCount = -1; AppendToJournal("Чтение всего архива");
             if (main.demoMode == false)
             {
                 Dispatcher.UIThread.Invoke(() => { recordsList.Clear(); });
@@ -361,13 +361,13 @@ namespace ConfiguratorPG411
                 }
                 if (errorCount > 0)
                 {
-                    printText("Не удалось расшифровать " + errorCount.ToString() + " записей");
+                    AppendToJournal("Не удалось расшифровать " + errorCount.ToString() + " записей");
                 }
                 Dispatcher.UIThread.Invoke(() => { RefreshGrid(); });
             }
             else Thread.Sleep(500);
             Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; });
-            printText("Чтение завершено");
+            AppendToJournal("Чтение завершено");
         }
         private void ReadOnDate()
         {
@@ -380,7 +380,7 @@ namespace ConfiguratorPG411
                 {
                     dtStart = DateTime.Parse(dateStart.Text);
                     dtEnd = DateTime.Parse(dateEnd.Text);
-                    printText("Чтение с " + dtStart.ToString("dd.MM.yyyy hh:mm") + " по " + dtEnd.ToString("dd.MM.yyyy hh:mm"));
+                    AppendToJournal("Чтение с " + dtStart.ToString("dd.MM.yyyy hh:mm") + " по " + dtEnd.ToString("dd.MM.yyyy hh:mm"));
                 });
                 uint[] date = new uint[2];
                 // The entered dates are converted to seconds since 1970 as they stand, with no time
@@ -403,7 +403,7 @@ namespace ConfiguratorPG411
                     Dispatcher.UIThread.Invoke(() => { RefreshGrid(); });
                 }
                 else Thread.Sleep(500);
-                printText("Чтение завершено");
+                AppendToJournal("Чтение завершено");
             }
             else
             {
@@ -420,7 +420,7 @@ namespace ConfiguratorPG411
             {
                 recordsList.Clear();
                 RefreshGrid();
-                printText("Очистка");
+                AppendToJournal("Очистка");
             });
         }
         private void OpenExcel()
@@ -498,7 +498,7 @@ namespace ConfiguratorPG411
             Dispatcher.UIThread.Invoke(() =>
             {
                 mainRich.Items.Clear();
-                printText("Очистка журнала\n");
+                AppendToJournal("Очистка журнала\n");
             });
         }
         //++++++++++++++++++Фильтр событий++++++++++++++++++
