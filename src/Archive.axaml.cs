@@ -443,18 +443,18 @@ namespace ConfiguratorPG411
                     // semicolon-separated in SaveExcel's order.
                     for (int i = 1; i < rows.Length; i++)
                     {
-                        string[] rec = rows[i].Split(';');
-                        ArchiveRecord rec2 = new ArchiveRecord();
-                        rec2.ID = UInt32.Parse(rec[0]);
-                        rec2.Date = rec[1];
-                        rec2.Status = UInt16.Parse(rec[2]);
-                        rec2.Temperature = sbyte.Parse(rec[3]);
-                        rec2.Errors = byte.Parse(rec[4]);
-                        rec2.Type = rec[5];
+                        string[] columns = rows[i].Split(';');
+                        ArchiveRecord rec = new ArchiveRecord();
+                        rec.ID = UInt32.Parse(columns[0]);
+                        rec.Date = columns[1];
+                        rec.Status = UInt16.Parse(columns[2]);
+                        rec.Temperature = sbyte.Parse(columns[3]);
+                        rec.Errors = byte.Parse(columns[4]);
+                        rec.Type = columns[5];
                         // Commas are turned into dots so concentration written in either decimal
                         // style parses under the invariant culture.
-                        rec2.Conc = double.Parse(rec[6].Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
-                        recordsList.Add(rec2);
+                        rec.Conc = double.Parse(columns[6].Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
+                        recordsList.Add(rec);
                     }
                 }
                 RefreshGrid();
