@@ -475,21 +475,21 @@ namespace ConfiguratorPG411
                 if (file is not null)
                 {
                     // The header names the concentration unit of the connected device.
-                    string headStr = "Номер; Дата и время; Статус; Температура; Ошибки; Тип записи; Концентрация, " + main.pg.unit + ";";
-                    List<string> saveExcel = new List<string>(); saveExcel.Add(headStr);
+                    string line = "Номер; Дата и время; Статус; Температура; Ошибки; Тип записи; Концентрация, " + main.pg.unit + ";";
+                    List<string> lines = new List<string>(); lines.Add(line);
                     for (int i = 0; i < recordsList.Count; i++)
                     {
-                        headStr = recordsList[i].ID.ToString();
-                        headStr += ";" + recordsList[i].Date;
-                        headStr += ";" + recordsList[i].Status.ToString();
-                        headStr += ";" + recordsList[i].Temperature.ToString();
-                        headStr += ";" + recordsList[i].Errors.ToString();
-                        headStr += ";" + recordsList[i].Type;
-                        headStr += ";" + recordsList[i].Conc.ToString();
-                        saveExcel.Add(headStr);
+                        line = recordsList[i].ID.ToString();
+                        line += ";" + recordsList[i].Date;
+                        line += ";" + recordsList[i].Status.ToString();
+                        line += ";" + recordsList[i].Temperature.ToString();
+                        line += ";" + recordsList[i].Errors.ToString();
+                        line += ";" + recordsList[i].Type;
+                        line += ";" + recordsList[i].Conc.ToString();
+                        lines.Add(line);
                     }
                     // An existing file is overwritten, so it keeps one header.
-                    System.IO.File.WriteAllLines(file.Path.LocalPath, saveExcel, Encoding.UTF8);
+                    System.IO.File.WriteAllLines(file.Path.LocalPath, lines, Encoding.UTF8);
                 }
             });
         }
