@@ -299,7 +299,7 @@ namespace ConfiguratorPG411
                 {
                     Dispatcher.UIThread.Invoke(async () =>
                     {
-                        var customResult = await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Максимальное количество записей 69999", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                        await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Максимальное количество записей 69999", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                         // Resetting archive here is harmless, because the caller sets it to ""
                         // again after ReadOnNumber returns.
                         labelWait.IsVisible = false; archive = "";
@@ -332,7 +332,7 @@ namespace ConfiguratorPG411
             {
                 Dispatcher.UIThread.Invoke(async () =>
                 {
-                    var customResult = await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Введите номера", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Введите номера", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                 });
             }
             Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; });
@@ -409,7 +409,7 @@ namespace ConfiguratorPG411
             {
                 Dispatcher.UIThread.Invoke(async () =>
                 {
-                    var customResult = await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Введите дату", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Введите дату", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
                 });
             }
             Dispatcher.UIThread.Invoke(() => { return labelWait.IsVisible = false; });
@@ -564,7 +564,7 @@ namespace ConfiguratorPG411
             }
             else
             {
-                var customResult = await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Записей в архиве: " + CountArchiveLabel.Content.ToString().Split(':')[1], ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
+                await MessageBoxManager.GetMessageBoxStandard("Ошибка", "Записей в архиве: " + CountArchiveLabel.Content.ToString().Split(':')[1], ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowWindowDialogAsync(this);
             }
         }
         private void CleardGridButton_Click(object sender, RoutedEventArgs e)
