@@ -578,9 +578,9 @@ namespace ConfiguratorPG411
         /// an odd-length string or an odd sourceIndex. Convert.ToByte throws on a character that is
         /// not hex.
         /// </summary>
-        public static byte[] ConvertHexStringToByteArray(int destIndex, string sourse, int sourceIndex)
+        public static byte[] ConvertHexStringToByteArray(int destIndex, string source, int sourceIndex)
         {
-            if (sourse.Length % 2 != 0)
+            if (source.Length % 2 != 0)
             {
                 return null;
             }
@@ -590,16 +590,16 @@ namespace ConfiguratorPG411
                 return null;
             }
 
-            if (sourse == null)
+            if (source == null)
             {
                 return null;
             }
 
-            byte[] data = new byte[(sourse.Length / 2) + destIndex];
+            byte[] data = new byte[(source.Length / 2) + destIndex];
 
             for (int index = destIndex; index < data.Length; index++)
             {
-                string byteValue = sourse.Substring(sourceIndex * 2, 2);
+                string byteValue = source.Substring(sourceIndex * 2, 2);
                 data[index] = Convert.ToByte(byteValue, 16);
                 sourceIndex++;
             }
