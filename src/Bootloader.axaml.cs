@@ -352,7 +352,7 @@ namespace ConfiguratorPG411
 
             uint BytesCount = packsize;
             uint BytesPerStr = 16;
-            int WriteDataByteCount = 0;
+            int RecordStart = 0;
             int StrLen;
             int k = 0;
             bool UpperAddressFlag = false;
@@ -390,8 +390,8 @@ namespace ConfiguratorPG411
                     // line-end characters, and the substring drops the ':' and the two end
                     // characters. For example, a 16-byte data record is 1 + 42 + 2 = 45
                     // characters, which leaves 42 hex digits (21 bytes).
-                    StrLen = (flash_data_str.IndexOf('\r', WriteDataByteCount) + 2) - WriteDataByteCount;
-                    string TempStr = flash_data_str.Substring(WriteDataByteCount + 1, StrLen - 3);
+                    StrLen = (flash_data_str.IndexOf('\r', RecordStart) + 2) - RecordStart;
+                    string TempStr = flash_data_str.Substring(RecordStart + 1, StrLen - 3);
 
                     // Decoded record layout: byte count, address high byte, address low byte,
                     // record type, data, then a one-byte checksum. Data therefore gets the length
@@ -515,7 +515,7 @@ namespace ConfiguratorPG411
                         UpperAddressFlag = true;
                     }
 
-                    WriteDataByteCount = WriteDataByteCount + StrLen;
+                    RecordStart = RecordStart + StrLen;
                 }
 
                 // A block that got no type 0 data is not turned into a page. pageIndex advances
