@@ -356,7 +356,7 @@ namespace ConfiguratorPG411
             int StrLen;
             int k = 0;
             bool UpperAddressFlag = false;
-            int hexCount = 0;
+            int upperAddress = 0;
             int pageIndex = 0;
             int i;
 
@@ -468,7 +468,7 @@ namespace ConfiguratorPG411
                     if (TempStruct.RecType == 2)
                     {
                         UpperAddressFlag = true;
-                        hexCount++;
+                        upperAddress++;
                     }
                     else if (TempStruct.RecType == 1)
                     {
@@ -495,10 +495,10 @@ namespace ConfiguratorPG411
 
                             // A page's address comes only from its first record, where i is 0.
                             // WriteData entries start at zero, so += acts as a plain assignment,
-                            // with hexCount moved into bits 16 and up.
+                            // with upperAddress moved into bits 16 and up.
                             if (i == 0)
                             {
-                                WriteData[pageIndex].Address += (uint)(TempStruct.Address | (hexCount << 16));
+                                WriteData[pageIndex].Address += (uint)(TempStruct.Address | (upperAddress << 16));
                             }
                         }
                         else
