@@ -333,7 +333,7 @@ namespace ConfiguratorPG411
         {
             bool AesFlag = false;
             bool Checked = false;
-            bool is_crypted = false;
+            bool probeDecrypted = false;
             bool hex_end = false;
 
             if (packsize == 0)
@@ -428,20 +428,20 @@ namespace ConfiguratorPG411
                             if (CheckSumIsOk(ref TempStrB, TempStruct.CheckSum) == true)
                             {
                                 AesFlag = true;
-                                is_crypted = true;
+                                probeDecrypted = true;
                             }
                         }
                         Checked = true;
                     }
 
                     // Once the file is known to be encrypted, every later 16-byte record is
-                    // decrypted before its checksum is checked. is_crypted skips only the probe
+                    // decrypted before its checksum is checked. probeDecrypted skips only the probe
                     // record, which was already decrypted above, so it is not decrypted twice.
                     if (AesFlag)
                     {
-                        if (is_crypted)
+                        if (probeDecrypted)
                         {
-                            is_crypted = false;
+                            probeDecrypted = false;
                         }
                         else
                         {
