@@ -354,22 +354,22 @@ namespace ConfiguratorPG411
             uint BytesPerStr = 16;
             int RecordStart = 0;
             int StrLen;
-            int k = 0;
+            int recordCount = 0;
             bool UpperAddressFlag = false;
             int upperAddress = 0;
             int pageIndex = 0;
             int i;
 
             int index = 0;
-            // k counts every ':' in the text and is used as an upper bound on the number of pages
+            // recordCount counts every ':' in the text and is used as an upper bound on the number of pages
             // the loop may create.
-            while ((index = flash_data_str.IndexOf(':', index)) != -1) { index++; k++; }
+            while ((index = flash_data_str.IndexOf(':', index)) != -1) { index++; recordCount++; }
 
             // This assumes 16 data bytes per record. Records of any other length still count as
             // one slot each, so the page size changes to match.
             uint StrCount = BytesCount / BytesPerStr;// кол-во строк в сообщении
 
-            for (int countHEXs = 0; countHEXs < k; countHEXs++)
+            for (int countHEXs = 0; countHEXs < recordCount; countHEXs++)
             {
                 Array.Resize(ref WriteData, WriteData.Length + 1);
 
