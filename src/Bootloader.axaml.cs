@@ -177,12 +177,12 @@ namespace ConfiguratorPG411
         /// </summary>
         private void AppendText(ListBox box, string text, Brush brush, FontWeight FontWeight)
         {
-            Dispatcher.UIThread.Invoke((Action)(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 box.Foreground = brush;
                 box.FontWeight = FontWeight;
                 box.Items.Add(text);
-            }));
+            });
         }
 
         /// <summary>
