@@ -74,7 +74,6 @@ namespace ConfiguratorPG411
         private readonly string cmd_bootlmode = "#BOOTLMODE\r";
 
         private readonly string response_crc_err = "CRC ERROR\r";
-        private readonly string response_failed = "FAIL\r";
 
         private readonly Brush color_PC = new SolidColorBrush(Color.FromRgb(255, 255, 255));
         private readonly Brush color_MC = new SolidColorBrush(Color.FromRgb(255, 255, 255));
@@ -745,7 +744,7 @@ namespace ConfiguratorPG411
                             // failure and reset when a new write starts.
                             PagesWrittenCounter++;
                         }
-                        else if (str.Contains(response_failed))
+                        else if (str.Contains(FAIL_str))
                         {
                             errCount++;
 
