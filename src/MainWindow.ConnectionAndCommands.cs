@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                         });
                         // Old chart points are cleared so a new session does not continue the
                         // previous curve; the icon and tooltip switch to "Отключиться".
-                        Dispatcher.UIThread.Invoke(fw);
+                        Dispatcher.UIThread.Invoke(ShowConnected);
 
                         // Reading is handed to the background worker, which dispatches on the
                         // action string.

@@ -32,7 +32,7 @@ namespace ConfiguratorPG411
         /// Runs the queued writes in one service session: each set write flag is cleared, its field
         /// is sent, and a failure appends a line to message. Does nothing when write is null.
         /// </summary>
-        private void fo()
+        private void WriteQueuedSettings()
         {
             if (write != null)
             {
@@ -192,7 +192,7 @@ namespace ConfiguratorPG411
         /// Asks for Yes/No confirmation before the "new battery" command and returns the button
         /// that was pressed.
         /// </summary>
-        private async Task<ButtonResult> fp()
+        private async Task<ButtonResult> ConfirmNewBattery()
         {
             return await MessageBoxManager.GetMessageBoxStandard(
                     "Внимание",
@@ -204,25 +204,25 @@ namespace ConfiguratorPG411
         }
 
         /// <summary>
-        /// True while the connection icon's Tag is "con"; fw sets it to "noCon".
+        /// True while the connection icon's Tag is "con"; ShowConnected sets it to "noCon".
         /// </summary>
-        private bool fq()
+        private bool IsDisconnected()
         {
             return (string)connectPath.Tag == ("con");
         }
 
-        private bool fr()
+        private bool IsPortSelected()
         {
             return !string.IsNullOrEmpty(cbPort.SelectionBoxItem?.ToString());
         }
 
-        private string fs()
+        private string StoreSelectedPort()
         {
             // Also stores the selected port on pg as a side effect and returns the same name.
             return pg.portName = cbPort.SelectionBoxItem?.ToString();
         }
 
-        private void ft()
+        private void ShowReadingLabel()
         {
             readLabel.Content = "Идет чтение...";
             readLabel.IsVisible = true;
@@ -231,7 +231,7 @@ namespace ConfiguratorPG411
         /// <summary>
         /// Hides the reading label, then shows pg.message as an error dialog owned by this window.
         /// </summary>
-        private async Task fu()
+        private async Task ShowDeviceError()
         {
             readLabel.IsVisible = false;
             await MessageBoxManager.GetMessageBoxStandard(
@@ -248,7 +248,7 @@ namespace ConfiguratorPG411
         /// capacity, above 1 the battery capacity box is shown, and from 4 upward the long-term
         /// storage command is offered.
         /// </summary>
-        private void fv()
+        private void AdaptToFirmware()
         {
             if (pg.newSoft > 0)
             {
@@ -287,7 +287,7 @@ namespace ConfiguratorPG411
         /// Sets the interface up for a new connection: clears the chart points, switches the icon
         /// and Tag to "noCon" and changes the connect button tooltip to "Отключиться".
         /// </summary>
-        private void fw()
+        private void ShowConnected()
         {
             (lineSeries.Values as ObservableCollection<ObservablePoint>)?.Clear();
             Thread.Sleep(sleep);

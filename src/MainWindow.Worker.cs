@@ -655,13 +655,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The delegate fo appends the name of each failed item to message. Any change from the
+    /// The delegate WriteQueuedSettings appends the name of each failed item to message. Any change from the
     /// starting text means at least one write failed.
     /// </summary>
     private bool WriteService()
     {
         message = "Не удалось записать:";
-        Dispatcher.UIThread.Invoke(fo);
+        Dispatcher.UIThread.Invoke(WriteQueuedSettings);
 
         if (message == "Не удалось записать:") return true;
         else
