@@ -198,7 +198,7 @@ namespace ConfiguratorPG411
         /// Fills the configuration fields from the values read from the device and refreshes the
         /// exchange counters.
         /// </summary>
-        private void dm()
+        private void FillConfiguration()
         {
             cbFormula.SelectedValue = Convert.ToString(pg.formula);
             switch (pg.unit)

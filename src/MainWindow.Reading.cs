@@ -355,12 +355,12 @@ namespace ConfiguratorPG411
         private void ReadConfiguration()
         {
 
-            void act()
+            void FillFields()
             {
-                dm();
+                FillConfiguration();
             }
 
-            Dispatcher.UIThread.Invoke(act);
+            Dispatcher.UIThread.Invoke(FillFields);
         }
         private void UpdateGraph()
         {
