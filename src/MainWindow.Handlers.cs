@@ -687,9 +687,9 @@ namespace ConfiguratorPG411
                 #endregion
                 SetDefaultConfiguration();
                 SetDefaultDeviceInfo();
-                // MainWindow's own Hide: it disables the controls that talk to the device, the
-                // window stays shown.
-                this.Hide();
+                // DisableDeviceControls, not Window.Hide: it disables the controls that talk to
+                // the device, the window stays shown.
+                this.DisableDeviceControls();
             }
         }
 

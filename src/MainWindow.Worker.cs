@@ -220,7 +220,7 @@ public partial class MainWindow : Window
                                 cbPort.IsEnabled = true;
                                 DemoBtn.IsEnabled = true;  
                                 reconLabel.IsVisible = false;
-                                Hide();
+                                DisableDeviceControls();
                                 connectPath.Data = StreamGeometry.Parse("M760-130q-37.46 0-66.73-22.5Q664-175 654.69-210H440q-62.15 0-106.08-43.92Q290-297.85 290-360t43.92-106.08Q377.85-510 440-510h80q37.23 0 63.62-26.38Q610-562.77 610-600t-26.38-63.62Q557.23-690 520-690H305.31q-9.93 35-38.89 57.5T200-610q-45.77 0-77.88-32.12Q90-674.23 90-720q0-45.77 32.12-77.88Q154.23-830 200-830q37.46 0 66.42 22.5t38.89 57.5H520q62.15 0 106.08 43.92Q670-662.15 670-600t-43.92 106.08Q582.15-450 520-450h-80q-37.23 0-63.62 26.38Q350-397.23 350-360t26.38 63.62Q402.77-270 440-270h214.69q9.93-35 38.89-57.5T760-350q45.77 0 77.88 32.12Q870-285.77 870-240q0 45.77-32.12 77.88Q805.77-130 760-130ZM235.42-684.58Q250-699.15 250-720t-14.58-35.42Q220.85-770 200-770t-35.42 14.58Q150-740.85 150-720t14.58 35.42Q179.15-670 200-670t35.42-14.58Z");
                                 connectPath.Tag = "con";
                                 ToolTip.SetTip(ConnectBtn, "Подключиться");
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
                             reconLabel.IsVisible = true;
                             reconLabel.Content = "Связь с прибором потеряна\nПовторное подключение...";
                             reconLabel.Foreground = Brushes.Red;
-                            Hide();
+                            DisableDeviceControls();
                             // Блокируем интерфейс
                             OpenConfigBtn.IsEnabled = false;
                         });
@@ -717,7 +717,7 @@ public partial class MainWindow : Window
     /// Disables every control that talks to the device. It is used on disconnect and when contact
     /// is lost.
     /// </summary>
-    private void Hide()
+    private void DisableDeviceControls()
     {
         MuteBtn.IsEnabled = false;
         RefreshBtn.IsEnabled = false;

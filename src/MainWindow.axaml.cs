@@ -211,7 +211,7 @@ namespace ConfiguratorPG411
 
             TitleForm.Text += versionProgramm;
             DemoBtn.IsEnabled = true;
-            Hide();
+            DisableDeviceControls();
             GetPorts();
 
             // A placeholder keeps SelectedIndex = 0 valid when no serial port is found.
