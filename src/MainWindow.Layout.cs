@@ -492,7 +492,7 @@ namespace ConfiguratorPG411
             center.Children.Add(SP_Info_o_pribore);
 
             tbZavNum = Named(new SmartTextBox { Header = "Зав. номер", Margin = new Thickness(5, 0, 5, 0) }, "tbZavNum");
-            Editable(tbZavNum, SmartTextBox.TextChangedEvent, TextInput, tbZavNum_TextChanged);
+            Editable(tbZavNum, SmartTextBox.TextChangedEvent, TextInputZavNum, tbZavNum_TextChanged);
             aboutDevice.Children.Add(tbZavNum);
 
             tbVerPlate = Named(new SmartTextBox { IsReadOnly = true, Header = "Версия платы", Margin = new Thickness(5, 0, 5, 0) }, "tbVerPlate");

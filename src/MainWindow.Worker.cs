@@ -739,7 +739,7 @@ public partial class MainWindow : Window
     /// Allows only the digits 0-9, backspace and the letters E, R, e, r. Input of several
     /// characters at once, as an IME may send, is refused if any of them is not allowed.
     /// </summary>
-    private void TextInput(object? sender, TextInputEventArgs e)
+    private void TextInputZavNum(object? sender, TextInputEventArgs e)
     {
         foreach (char symb in e.Text ?? "")
         {
