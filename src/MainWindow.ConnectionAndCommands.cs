@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                                 }
                             }
                             // "Перепрошивка" goes after all of them, once, so that the commands
-                            // ActionThread picks by index keep their numbers.
+                            // SendSelectedCommand picks by index keep their numbers.
                             if (!cbCommand.Items.Contains("Перепрошивка")) cbCommand.Items.Add("Перепрошивка");
                         });
                         // Old chart points are cleared so a new session does not continue the
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
                         if (settings.service)
                         {
                             // The vibration toggle sits at index 5 in service mode and index 3
-                            // otherwise, matching the switch in ActionThread.
+                            // otherwise, matching the switch in SendSelectedCommand.
                             if (window.cbCommand.Items[5].ToString() != "Включить вибрацию")
                             {
                                 window.cbCommand.Items[5] = "Включить вибрацию";
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
     /// vibration and 4–6 do nothing. It returns false when a device call fails, and in that case
     /// ExitService is skipped.
     /// </summary>
-    public async Task<bool> ActionThread()
+    public async Task<bool> SendSelectedCommand()
     {
         switch (cbCommand.SelectedIndex)
         {

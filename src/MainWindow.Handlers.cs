@@ -556,7 +556,7 @@ namespace ConfiguratorPG411
                 readLabel.IsVisible = true;
             }
             // "Перепрошивка" is picked by its text: it opens the firmware-update window and does
-            // not go through ActionThread.
+            // not go through SendSelectedCommand.
             action = cbCommand.SelectedItem?.ToString() == "Перепрошивка" ? "UpdatePO" : "SendCommand";
         }
 

@@ -259,10 +259,10 @@ public partial class MainWindow : Window
                     case "SendCommand":
                         if (!demoMode)
                         {
-                            // ActionThread reads the command list, so it runs on the UI thread. It
+                            // SendSelectedCommand reads the command list, so it runs on the UI thread. It
                             // may itself set action to Disconnect (IR port off); that value is kept
                             // so the command leads to disconnection instead of further polling.
-                            if (!(await Dispatcher.UIThread.InvokeAsync(ActionThread)))
+                            if (!(await Dispatcher.UIThread.InvokeAsync(SendSelectedCommand)))
                             {
                                 Dispatcher.UIThread.Invoke(async () =>
                                 {

@@ -92,7 +92,7 @@ public class BootloaderTests
     }
 
     /// <summary>
-    /// "Перепрошивка" comes after every command ActionThread picks by index, once across
+    /// "Перепрошивка" comes after every command SendSelectedCommand picks by index, once across
     /// reconnects, in both command lists.
     /// </summary>
     [AvaloniaTheory]
