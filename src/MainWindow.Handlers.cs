@@ -232,7 +232,6 @@ namespace ConfiguratorPG411
                 if (!tbDiapRW.IsReadOnly)
                 {
                     write[1] = true;
-                    int i = cbUnit.SelectedIndex;
                     // Decimal points are turned into commas, since the text is handled in comma
                     // form throughout, as in the preset values above. Replacing Text raises this
                     // handler once more, which then finds no dot.
@@ -682,7 +681,6 @@ namespace ConfiguratorPG411
                 NullCalibBtn.IsEnabled = false;
                 SaveConfigBtn.IsEnabled = false;
                 ConnectBtn.IsEnabled = true;
-                demoLbl.IsVisible = false;
                 demoLbl.IsVisible = false;
                 #endregion
                 SetDefaultConfiguration();

@@ -26,7 +26,7 @@ namespace ConfiguratorPG411
             var box = MessageBoxManager.GetMessageBoxStandard("Внимание", "Срок действия вашего пароля истек",
                     ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
 
-            await box.ShowWindowDialogAsync(this); ;
+            await box.ShowWindowDialogAsync(this);
         }
 
         private void GetOC()

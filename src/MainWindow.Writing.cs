@@ -81,7 +81,7 @@ namespace ConfiguratorPG411
                                 }
                                 else
                                 {
-                                    pg.porogs[0] = tbPorog1.Text.Replace(".", ","); ;
+                                    pg.porogs[0] = tbPorog1.Text.Replace(".", ",");
                                 }
                                 if (tbPorog2.SelectedIndex == 1)
                                 {
@@ -89,7 +89,7 @@ namespace ConfiguratorPG411
                                 }
                                 else
                                 {
-                                    pg.porogs[1] = tbPorog2.Text.Replace(".", ","); ;
+                                    pg.porogs[1] = tbPorog2.Text.Replace(".", ",");
                                 }
                                 if (tbPorog3.SelectedIndex == 1)
                                 {
@@ -97,7 +97,7 @@ namespace ConfiguratorPG411
                                 }
                                 else
                                 {
-                                    pg.porogs[2] = tbPorog3.Text.Replace(".", ","); ;
+                                    pg.porogs[2] = tbPorog3.Text.Replace(".", ",");
                                 }
                                 pg.conc_calib = tbConcCal.Text;
                                 pg.dead_zone = tbDeathZone.Text;
