@@ -289,7 +289,7 @@ public partial class MainWindow : Window
     {
         readLabel.Content = "Корректируем...";
         readLabel.IsVisible = true;
-        if (((String)cbFormula.SelectedValue).ToString() == "O2")
+        if (cbFormula.SelectedValue.ToString() == "O2")
         {
 
             ButtonResult response;

@@ -200,7 +200,7 @@ namespace ConfiguratorPG411
         /// </summary>
         private void FillConfiguration()
         {
-            cbFormula.SelectedValue = Convert.ToString(pg.formula);
+            cbFormula.SelectedValue = pg.formula;
             switch (pg.unit)
             {
                 case "%об.д.":
@@ -255,8 +255,8 @@ namespace ConfiguratorPG411
             if (tbPorog3.Text.Contains("-")) { tbPorog3.SelectedIndex = 1; tbPorog3.Text = pg.porogs[2].Replace("-", "").Replace('.', ','); }
             else { tbPorog3.SelectedIndex = 0; }
 
-            tbConcCal.Text = Convert.ToString(pg.conc_calib).Replace('.', ',');
-            tbDeathZone.Text = Convert.ToString(pg.dead_zone).Replace('.', ',');
+            tbConcCal.Text = pg.conc_calib.Replace('.', ',');
+            tbDeathZone.Text = pg.dead_zone.Replace('.', ',');
             tbMolar.Text = pg.molar.Replace('.',',');
 
             // Pads the molar mass to two decimals: "44" becomes "44,00" and "44,1" becomes
