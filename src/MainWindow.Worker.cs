@@ -53,11 +53,11 @@ public partial class MainWindow : Window
                         { 
                             UpdateGraph();
                             action = "ReadInput";
-                            Dispatcher.UIThread.Invoke(new Action(() =>
+                            Dispatcher.UIThread.Invoke(() =>
                             {
                                 reconLabel.IsVisible = false;
                                 readLabel.IsVisible = false;
-                            }));
+                            });
                             tryCon = 0;
                         }
                         else
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                         }
                         else
                         {
-                            Dispatcher.UIThread.Invoke(new Action(() =>
+                            Dispatcher.UIThread.Invoke(() =>
                             {
                                 // In demo mode the mute toggle is judged from the reading label's
                                 // text, which the button handler sets. Text containing "Включаем"
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                                     ToolTip.SetTip(MuteBtn, "Включить звук");
                                     logState.Items.Add("Звук выключен\n");
                                 }
-                            }));
+                            });
                             action = "ReadDemo";
                         }
                         Dispatcher.UIThread.Invoke(() => readLabel.IsVisible = false);
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
 
                     case "ReadDemo":
                         UpdateGraph();
-                        Dispatcher.UIThread.Invoke(new Action(() =>
+                        Dispatcher.UIThread.Invoke(() =>
                         {
                             // Demo samples cycle through indices 0..511, so the demo data must
                             // have at least 512 entries. The division uses the demo arrays'
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
                             TbTempCPU.Text = Convert.ToString(pgDemo.temperature[ind] / 100);
                             readLabel.IsVisible = false;
                             SetDefaultDynamicData();
-                        }));
+                        });
                         // Wraps after index 511 back to 0.
                         if (ind < 511) ind++;
                         else ind = 0;
@@ -582,7 +582,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ReadLinear()
     {
-        Dispatcher.UIThread.Invoke(new Action(() =>
+        Dispatcher.UIThread.Invoke(() =>
         {
             if (!demoMode)
             {
@@ -609,12 +609,12 @@ public partial class MainWindow : Window
                     service.linears[i].CoefConc = pgDemo.coefLinear[i];
                 }
             }
-        }));
-        Dispatcher.UIThread.Invoke(new Action(() =>
+        });
+        Dispatcher.UIThread.Invoke(() =>
         {
             service.writeLbl.IsVisible = false;
             service.UpdLinear();
-        }));
+        });
     }
 
     /// <summary>
@@ -622,7 +622,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ReadTemp()
     {
-        Dispatcher.UIThread.Invoke(new Action(() =>
+        Dispatcher.UIThread.Invoke(() =>
         {
             if (!demoMode)
             {
@@ -646,12 +646,12 @@ public partial class MainWindow : Window
                     service.temperatures[i].Coef = pgDemo.coef[i];
                 }
             }
-        }));
-        Dispatcher.UIThread.Invoke(new Action(() =>
+        });
+        Dispatcher.UIThread.Invoke(() =>
         {
             service.writeLbl.IsVisible = false;
             service.UpdTemp();
-        }));
+        });
     }
 
     /// <summary>
