@@ -270,14 +270,14 @@ namespace ConfiguratorPG411
         //Обработка нажатия кнопки звука
         private bool Mute()
         {
-            short[] index = new short[1];
+            short[] status = new short[1];
             // Reads one holding register at address 7 to learn the current buzzer state before
             // toggling.
-            Modbus.SendFc3(pg.modbus_address, 3, 7, 1, ref index);
+            Modbus.SendFc3(pg.modbus_address, 3, 7, 1, ref status);
             Thread.Sleep(sleep);
             // Bit 14 of the register marks sound off; when it is clear the buzzer is on, so it
             // gets muted, otherwise sound is turned back on.
-            BitArray arr = new BitArray(BitConverter.GetBytes(index[0]));
+            BitArray arr = new BitArray(BitConverter.GetBytes(status[0]));
             if (!arr[14])
             {
                 if (pg.Mute())
