@@ -641,8 +641,8 @@ namespace ConfiguratorPG411
         private SerialPort serialPort = new SerialPort();
         private List<byte> command = new List<byte>();
         /// <summary>
-        /// Sends the bytes queued in command, then collects the reply into buffer. recordCount is
-        /// the expected record count, not a byte count.
+        /// Sends the bytes queued in command, then collects the reply into buffer, sized for
+        /// recordCount records.
         /// </summary>
         private void SendCommandArchive(uint recordCount)
         {

@@ -360,8 +360,8 @@ namespace ConfiguratorPG411
             int i;
 
             int index = 0;
-            // recordCount counts every ':' in the text and is used as an upper bound on the number of pages
-            // the loop may create.
+            // recordCount counts every ':' in the text and is used as an upper bound on the number of
+            // pages the loop may create.
             while ((index = flash_data_str.IndexOf(':', index)) != -1) { index++; recordCount++; }
 
             // This assumes 16 data bytes per record. Records of any other length still count as

@@ -164,11 +164,11 @@ namespace ConfiguratorPG411
         /// <param name="e"></param>
         private void ReadLinearBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет чтение...";
                 writeLbl.IsVisible = true;
-            }));
+            });
             // The window does not talk to the device for the tables. It sets main.action, and the
             // main window carries out the named command.
             main.action = "ReadLinear";
@@ -180,11 +180,11 @@ namespace ConfiguratorPG411
         /// <param name="e"></param>
         private void WriteLinearBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет запись...";
                 writeLbl.IsVisible = true;
-            }));
+            });
             main.action = "WriteLinear";
         }
 
@@ -205,11 +205,11 @@ namespace ConfiguratorPG411
         /// <param name="e"></param>
         private void ReadTempBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет чтение...";
                 writeLbl.IsVisible = true;
-            }));
+            });
             main.action = "ReadTemp";
         }
 
@@ -220,22 +220,22 @@ namespace ConfiguratorPG411
         /// <param name="e"></param>
         private void WriteTempBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет запись...";
                 writeLbl.IsVisible = true;
-            }));
+            });
             main.action = "WriteTemp";
         }
 
         private void WriteLinearO2_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет запись...";
                 writeLbl.IsVisible = true;
-            }));
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            });
+            Dispatcher.UIThread.Invoke(() =>
             {
                 // The O2 preset is set from the largest concentration to the smallest, matching
                 // the footer rule. The last row holds 65535 in both columns.
@@ -256,7 +256,7 @@ namespace ConfiguratorPG411
                 linears[5].CoefConc = 1004;
                 linears[6].CoefConc = 968;
                 linears[7].CoefConc = 65535;
-            }));
+            });
             // The preset goes through the ordinary table write, so it replaces whatever the grid
             // held.
             main.action = "WriteLinear";
@@ -264,12 +264,12 @@ namespace ConfiguratorPG411
 
         private void ResetLinearBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет запись...";
                 writeLbl.IsVisible = true;
-            }));
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            });
+            Dispatcher.UIThread.Invoke(() =>
             {
                 // Reset writes 65535 into both columns of all 8 rows and then sends the table.
                 for (int i = 0; i < 8; i++)
@@ -277,18 +277,18 @@ namespace ConfiguratorPG411
                     linears[i].Conc = 65535;
                     linears[i].CoefConc = 65535;
                 }
-            }));
+            });
             main.action = "WriteLinear";
         }
 
         private void ResetTempBtn_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 writeLbl.Content = "Идет запись...";
                 writeLbl.IsVisible = true;
-            }));
-            Dispatcher.UIThread.Invoke(new Action(() =>
+            });
+            Dispatcher.UIThread.Invoke(() =>
             {
                 for (int i = 0; i < 8; i++)
                 {
@@ -297,7 +297,7 @@ namespace ConfiguratorPG411
                     temperatures[i].Temp = -1;
                     temperatures[i].Coef = 65535;
                 }
-            }));
+            });
             main.action = "WriteTemp";
         }
 
@@ -423,8 +423,8 @@ namespace ConfiguratorPG411
         public async Task ReadStelTwa()
         {
             short[] data = new short[4];
-            // Registers 32..35 are read without entering service mode. Register 33 is kept in highConc
-            // so that a later write sends it back unchanged.
+            // Registers 32..35 are read without entering service mode. Register 33 is kept in
+            // highConc so that a later write sends it back unchanged.
             if (HW.Modbus.SendFc3(255, 3, 32, 4, ref data))
             {
                 stelTimeTxt.Text = data[0].ToString();
