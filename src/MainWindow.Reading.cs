@@ -265,14 +265,14 @@ namespace ConfiguratorPG411
                         logState.Items.Add(statusList[i]);
                     }
                 }
-            string ss = "";
+            string joined = "";
             for (int i = 0; i < logState.ItemCount; i++)
             {
-                ss += logState.Items[i]?.ToString();
+                joined += logState.Items[i]?.ToString();
             }
             // The items are joined with no separator, so this holds only when the list has just
             // the "Статус:" header, that is when every status bit was null or "Норма".
-            if (ss == "Статус:")
+            if (joined == "Статус:")
             {
                 logState.Items.Add("Норма");
             }
